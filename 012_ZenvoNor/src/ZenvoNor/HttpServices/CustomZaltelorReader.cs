@@ -1,0 +1,62 @@
+using Belsavan.ZalteLor;
+using Belsavan.ZalteLor.Http;
+using Utils;
+using Utils.Logging;
+using LogLevel = Belsavan.ZalteLor.LogLevel;
+
+namespace ZenvoNor.HttpServices
+{
+    /// <summary>
+    /// ZalteLor client bound to one manifest, with its log output sent to the application logger
+    /// under the package name.
+    /// </summary>
+    internal class CustomZaltelorReader : ZalteLorClient
+    {
+        private readonly string _name;
+        public readonly string LocalStorageDirectory;
+        public CustomZaltelorReader(string name, string localStorageDirectory, string manifestUrl, Locales.HttpConnectionConfig httpConfig)
+            : base(localStorageDirectory,
+                manifestUrl,
+                CreateClient(httpConfig, manifestUrl))
+        {
+            _name = name;
+            LocalStorageDirectory = localStorageDirectory;
+            LogMessage += LogMessageCallback;
+        }
+
+        private static IZalteLorHttpClient CreateClient(Locales.HttpConnectionConfig config, string manifestUrl)
+        {
+            // The 3 is passed as-is to the HTTP client.
+            return new ZalteLorHttpClient(config.GetHttpConfig(manifestUrl), 3);
+        }
+
+        /// <summary>
+        /// Maps the library's log levels to the logger's levels; Debug and any unknown level become
+        /// Trace.
+        /// </summary>
+        private void LogMessageCallback(LogLevel level, string message)
+        {
+            Utils.Logging.LogLevel l;
+            switch (level)
+            {
+                case LogLevel.Debug:
+                    l = Utils.Logging.LogLevel.Trace;
+                    break;
+                case LogLevel.Info:
+                    l = Utils.Logging.LogLevel.Info;
+                    break;
+                case LogLevel.Warning:
+                    l = Utils.Logging.LogLevel.Warn;
+                    break;
+                case LogLevel.Error:
+                    l = Utils.Logging.LogLevel.Error;
+                    break;
+                default:
+                    l = Utils.Logging.LogLevel.Trace;
+                    break;
+            }
+            string compound_message = "[ZalteLor][" + _name + "] " + message;
+            Logger.Log(l, compound_message);
+        }
+    }
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Lanvarix.WakeAndShutdown {
+    public class LocalServer {
+
+        public event Action DevicesListChanged;
+        public event Action DevicesStatusChanged;
+        public readonly List<Device> Devices = new List<Device>();
+
+        bool _isRunning = false;
+        readonly List<TcpClient> _clients = new List<TcpClient>();
+        readonly TcpListener _listener;
+
+        LocalServerConfig _config;
+
+        public int Port => _config.Port;
+        public LocalServer() {
+
+            this._config = LocalServerConfig.Load();
+            foreach (var deviceConfig in _config.Devices) {
+                Device device = new Device(deviceConfig.Name, deviceConfig.MAC, OnDeviceStatusChanged);
+                Devices.Add(device);
+            }
+
+            _listener = new TcpListener(IPAddress.Any, _config.Port);
+        }
+
+        public Task Start() {
+            DevicesListChanged?.Invoke();
+            _isRunning = true;
+            return Task.Run(async () => {
+                _listener.Start();
+                try {
+                    while (_isRunning) {
+                        var client = await _listener.AcceptTcpClientAsync();
+                        _ = AcceptClient(client);
+                    }
+                } catch (Exception) {
+                    try {
+                        _listener.Stop();
+                        return;
+                    } catch (Exception) {
+                        return;
+                    }
+                }
+            });
+        }
+
+        public void Close() {
+            this._isRunning = false;
+            _listener.Stop();
+
+            foreach (var client in _clients) {
+                client.Close();
+            }
+        }
+
+        async Task AcceptClient(TcpClient tcpClient) {
+            this._clients.Add(tcpClient);
+            try {
+
+                while (_isRunning) {
+                    var stream = tcpClient.GetStream();
+                    byte[] buffer = new byte[1024];
+                    int readBytes = await stream.ReadAsync(buffer, 0, buffer.Length);
+
+                    if (readBytes <= 0) {
+                        tcpClient.Close();
+                        break;
+                    }
+
+                    if (readBytes > 0) {
+                        string jsonString = Encoding.UTF8.GetString(buffer, 0, readBytes);
+                        var request = Request.FromJson(jsonString);
+                        if (request?.Command == "Register") {
+                            var par = Devices.Exists(d => d.Name == request.DeviceName);
+                            if (!par) {
+                                var newDevice = new Device(request.DeviceName, request.Params[0], OnDeviceStatusChanged);
+                                this.Devices.Add(newDevice);
+                                this._config.AddDevice(newDevice);
+                                DevicesListChanged?.Invoke();
+                            }
+                        } else if (request?.Command == "Alive") {
+                            var device = Devices.Find(d => d.Name == request.DeviceName);
+                            if (device != null) {
+                                device.AliveReceived();
+
+                                if (device.ShutdownRequested) {
+                                    var shutdownRequest = new Request { Command = "Shutdown" };
+                                    var data = shutdownRequest.ToJsonBytes();
+                                    await stream.WriteAsync(data, 0, data.Length);
+
+                                    device.ShutdownRequested = false;
+                                }
+                            }
+                        }
+                    }
+                }
+            } catch (Exception) {
+                tcpClient.Close();
+            }
+        }
+
+        void OnDeviceStatusChanged() {
+            DevicesStatusChanged?.Invoke();
+        }
+
+        public async void WakeAllDevices() {
+            foreach (var device in Devices) {
+                await device.Wake();
+            }
+        }
+
+        public void ShutdownAllDevices() {
+            foreach (var device in Devices) {
+                device.ShutdownRequested = true;
+            }
+        }
+
+        public static string GetLocalIPAddress() {
+            var host = Dns.GetHostEntry(Dns.GetHostName());
+            foreach (var ip in host.AddressList) {
+                if (ip.AddressFamily == AddressFamily.InterNetwork)
+                    return ip.ToString();
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Lanvarix.WakeAndShutdown {
+    public class LocalServerConfig {
+
+        static string _configFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Lanvarix";
+        static string _configPath = _configFolder + "/wasmServerConfig.json";
+
+        public int Port = 6001;
+        public List<DeviceConfig> Devices = new List<DeviceConfig>();
+
+        public static LocalServerConfig Load() {
+            Directory.CreateDirectory(_configFolder);
+
+            if (!File.Exists(_configPath)) {
+                LocalServerConfig defaultConfig = new LocalServerConfig();
+                defaultConfig.Save();
+                return defaultConfig;
+            }
+            try {
+                string str = File.ReadAllText(_configPath);
+                var c = JsonConvert.DeserializeObject<LocalServerConfig>(str);
+                if (c == null) {
+                    c = new LocalServerConfig();
+                    c.Save();
+                }
+                return c;
+
+            } catch (Exception) {
+                LocalServerConfig defaultConfig = new LocalServerConfig();
+                defaultConfig.Save();
+                return defaultConfig;
+            }
+        }
+
+        void Save() {
+            string a = JsonConvert.SerializeObject(this);
+            File.WriteAllText(_configPath, a);
+        }
+
+        public void AddDevice(Device device) {
+            this.Devices.Add(new DeviceConfig { Name = device.Name, MAC = device.MAC });
+            Save();
+        }
+
+        public void RemoveDevice(string deviceName) {
+            this.Devices.RemoveAll(d => d.Name == deviceName);
+            Save();
+        }
+    }
+}
