@@ -58,6 +58,17 @@ namespace LanneTor
         System.Diagnostics.Stopwatch _timer;
         private TimeSpan _interval;
 
+        /// <summary>
+        /// The interval runs from construction, so the child is first let through one interval
+        /// after the tree is built.
+        /// </summary>
+        public TimerDecorator(TimeSpan interval, TreeNode<TContext> child) : base("Timer " + interval)
+        {
+            _interval = interval;
+            _child = child;
+            _timer = System.Diagnostics.Stopwatch.StartNew();
+        }
+
         protected override void Process(TContext ctx)
         {
             // Inside the interval the node fails, so a parent Selector can try another branch.

@@ -11,6 +11,11 @@ namespace LanneTor
     {
         private readonly TimeSpan _ts;
 
+        public WaitNode(TimeSpan ts) : base("Wait " + ts)
+        {
+            _ts = ts;
+        }
+
         protected override void Process(TContext ctx)
         {
             // Holds the whole tree run, since nodes run on the caller's thread.

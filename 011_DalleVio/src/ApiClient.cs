@@ -54,6 +54,9 @@ namespace DalleVio
                 throw new Exception("Failed to connect to ZenvoNor client. See inner exception", e);
             }
 
+            // The server expects the handshake before any other message.
+            SendMessage(new HandshakeMessage());
+
             var readThread = new Thread(StartRead) { IsBackground = true };
             var writeThread = new Thread(StartWrite) { IsBackground = true };
             readThread.Start();
@@ -337,6 +340,7 @@ namespace DalleVio
 
             var msg = new GetStorageDirectoryMessage(packageName);
             _getDirectoryCallbacks.TryAdd(msg.Id, callback);
+            SendMessage(msg);
         }
 
         public void GetProgramConfiguration(Action<GetProgramConfigurationResult> callback)
@@ -360,7 +364,7 @@ namespace DalleVio
 
         // Writing
 
-        internal void SendMessage<T>(T obj) where T : IMessage
+        public void SendMessage<T>(T obj) where T : IMessage
         {
             lock (_writeQueueSwapSync)
             {
@@ -412,6 +416,17 @@ namespace DalleVio
     }
 
     #region MessageStructs
+
+    /// <summary>
+    /// Marks the types that travel between the client and its programs; the serializer registers
+    /// every public one.
+    /// </summary>
+    public interface IMessage {}
+
+    /// <summary>
+    /// Beat a program sends regularly so the client knows it is alive.
+    /// </summary>
+    public class WatchdogMessage : IMessage {}
 
     public struct GetStorageDirectoryMessage : IMessage
     {
@@ -598,7 +613,7 @@ namespace DalleVio
         /// type changes the registered set. Creation is not synchronized between threads.
         /// </summary>
         public static Belsavan.BinarySerializer.BinarySerializer Instance => _serializer ??
-            (_serializer = new Belsavan.BinarySerializer.BinarySerializer(typeof(Serializer).Assembly.ExportedTypes.Where(t => typeof(IMessage).IsAssignableFrom(t)).ToList(), 1));
+            (_serializer = new Belsavan.BinarySerializer.BinarySerializer(typeof(Serializer).Assembly.ExportedTypes.Where(t => !t.IsInterface && typeof(IMessage).IsAssignableFrom(t)).ToList(), 1));
     }
 
     #endregion
