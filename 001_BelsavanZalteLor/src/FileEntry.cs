@@ -68,7 +68,7 @@ namespace Belsavan.ZalteLor
         /// Cheapest checks run first: existence, then length, then a full MD5 read. With
         /// skipHashVerfication set, a matching size alone counts as Valid.
         /// </summary>
-        internal SyncState GetState(bool skipHashVerfication)
+        internal SyncState GetState(bool skipHashVerfication = false)
         {
             if (!Exists) return SyncState.Missing;
 
