@@ -16,6 +16,7 @@ namespace Lanvarix.WakeAndShutdown {
 
         public bool IsAlive { get; private set; }
         public bool ShutdownRequested = false;
+        public IPEndPoint WakeEndPoint = new IPEndPoint(IPAddress.Broadcast, 9);
 
         Timer _aliveTimer;
         DateTime _lastAliveTime;
@@ -33,7 +34,7 @@ namespace Lanvarix.WakeAndShutdown {
         public async Task Wake() {
             var magicPacket = CreateMagicPacket();
             var udpClient = new UdpClient();
-            await udpClient.SendAsync(magicPacket, magicPacket.Length, new IPEndPoint(IPAddress.Broadcast, 9));
+            await udpClient.SendAsync(magicPacket, magicPacket.Length, WakeEndPoint);
         }
 
         private byte[] CreateMagicPacket() {

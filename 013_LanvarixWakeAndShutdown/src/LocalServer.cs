@@ -24,11 +24,11 @@ namespace Lanvarix.WakeAndShutdown {
 
             this._config = LocalServerConfig.Load();
             foreach (var deviceConfig in _config.Devices) {
-                Device device = new Device(deviceConfig.Name, deviceConfig.MAC, OnDeviceStatusChanged);
+                Device device = NewDevice(deviceConfig.Name, deviceConfig.MAC);
                 Devices.Add(device);
             }
 
-            _listener = new TcpListener(IPAddress.Any, _config.Port);
+            _listener = new TcpListener(IPAddress.Parse(_config.ListenAddress), _config.Port);
         }
 
         public Task Start() {
@@ -77,26 +77,30 @@ namespace Lanvarix.WakeAndShutdown {
 
                     if (readBytes > 0) {
                         string jsonString = Encoding.UTF8.GetString(buffer, 0, readBytes);
-                        var request = Request.FromJson(jsonString);
-                        if (request?.Command == "Register") {
-                            var par = Devices.Exists(d => d.Name == request.DeviceName);
-                            if (!par) {
-                                var newDevice = new Device(request.DeviceName, request.Params[0], OnDeviceStatusChanged);
-                                this.Devices.Add(newDevice);
-                                this._config.AddDevice(newDevice);
-                                DevicesListChanged?.Invoke();
-                            }
-                        } else if (request?.Command == "Alive") {
-                            var device = Devices.Find(d => d.Name == request.DeviceName);
-                            if (device != null) {
-                                device.AliveReceived();
+                        // A register and the first alive beat can arrive in one read, so each JSON object
+                        // in it is taken as a request of its own.
+                        foreach (string json in jsonString.Replace("}{", "}\n{").Split('\n')) {
+                            var request = Request.FromJson(json);
+                            if (request?.Command == "Register") {
+                                var par = Devices.Exists(d => d.Name == request.DeviceName);
+                                if (!par) {
+                                    var newDevice = NewDevice(request.DeviceName, request.Params[0]);
+                                    this.Devices.Add(newDevice);
+                                    this._config.AddDevice(newDevice);
+                                    DevicesListChanged?.Invoke();
+                                }
+                            } else if (request?.Command == "Alive") {
+                                var device = Devices.Find(d => d.Name == request.DeviceName);
+                                if (device != null) {
+                                    device.AliveReceived();
 
-                                if (device.ShutdownRequested) {
-                                    var shutdownRequest = new Request { Command = "Shutdown" };
-                                    var data = shutdownRequest.ToJsonBytes();
-                                    await stream.WriteAsync(data, 0, data.Length);
+                                    if (device.ShutdownRequested) {
+                                        var shutdownRequest = new Request { Command = "Shutdown" };
+                                        var data = shutdownRequest.ToJsonBytes();
+                                        await stream.WriteAsync(data, 0, data.Length);
 
-                                    device.ShutdownRequested = false;
+                                        device.ShutdownRequested = false;
+                                    }
                                 }
                             }
                         }
@@ -105,6 +109,12 @@ namespace Lanvarix.WakeAndShutdown {
             } catch (Exception) {
                 tcpClient.Close();
             }
+        }
+
+        Device NewDevice(string name, string mac) {
+            return new Device(name, mac, OnDeviceStatusChanged) {
+                WakeEndPoint = new IPEndPoint(IPAddress.Parse(_config.WakeAddress), _config.WakePort)
+            };
         }
 
         void OnDeviceStatusChanged() {
