@@ -216,10 +216,10 @@ namespace Module.Frontend.Splashscreen {
                     // The style is prepended because the saved body loses the inline style set on
                     // the body element.
                     System.IO.File.WriteAllText(path, style + _webView.Document.Body.InnerHtml);
-                    Logger.Log(LogLevel.INFO, "Log file dumped");
+                    Logger.Log(LogLevel.Info, "Log file dumped");
                 } catch(Exception ex) {
                     // A failed dump is only logged, so the hotkey never closes the window.
-                    Logger.Log(LogLevel.ERR, "Could not dump logs", ex.Message);
+                    Logger.Log(LogLevel.Error, "Could not dump logs", ex.Message);
                 }
             }
         }
@@ -433,16 +433,16 @@ namespace Module.Frontend.Splashscreen {
         private Color AppendCategory(LogLevel logLevel) {
             Color catColor;
             switch(logLevel) {
-                case LogLevel.INFO:
+                case LogLevel.Info:
                     catColor = Color.FromArgb(235, 235, 235);
                     break;
-                case LogLevel.WARN:
+                case LogLevel.Warning:
                     catColor = Color.DarkOrange;
                     break;
-                case LogLevel.ERR:
+                case LogLevel.Error:
                     catColor = Color.DarkRed;
                     break;
-                case LogLevel.DBG:
+                case LogLevel.Debug:
                 default:
                     catColor = Color.FromArgb(96, 96, 96);
                     break;

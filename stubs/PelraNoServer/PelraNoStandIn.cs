@@ -76,7 +76,7 @@ namespace PelraNoServer
         private void Print(string line)
         {
             lock (Calls) Calls.Add(line);
-            CallPrinted(line);
+            CallPrinted?.Invoke(line);
         }
 
         private void Handle(HttpListenerContext context)

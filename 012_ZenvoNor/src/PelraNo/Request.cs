@@ -83,9 +83,9 @@ namespace PelraNo
     {
         public async override System.Threading.Tasks.Task<ApiAnswer<LogMessageResult>> Send(HttpClientConfiguration config, System.Threading.CancellationToken cancelToken)
         {
-            // Sent as form content rather than JSON, unlike most requests here; the same applies
-            // to newStatistics and requestShutdownDeviceGroup.
-            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Form, "logMessage", cancelToken);
+            // Sent as JSON: form encoding would turn the Messages array into its type name, which
+            // also applies to newStatistics; requestShutdownDeviceGroup is form encoded.
+            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Json, "logMessage", cancelToken);
         }
 
         public string HardwareId;
@@ -117,7 +117,7 @@ namespace PelraNo
     {
         public async override System.Threading.Tasks.Task<ApiAnswer<NewStatisticsResult>> Send(HttpClientConfiguration config, System.Threading.CancellationToken cancelToken)
         {
-            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Form, "newStatistics", cancelToken);
+            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Json, "newStatistics", cancelToken);
         }
 
         public string HardwareId;
@@ -166,7 +166,7 @@ namespace PelraNo
         {
             // The endpoint name differs from the class name, so it must stay
             // "requestShutdownDeviceGroup".
-            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Form, "requestShutdownDeviceGroup", cancelToken);
+            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.UrlEncoded, "requestShutdownDeviceGroup", cancelToken);
         }
         public string HardwareId;
         /// <summary>
@@ -189,5 +189,29 @@ namespace PelraNo
         public bool Success;
         public string Message;
         public string Output;
+    }
+
+    /// <summary>
+    /// Tells the server this device is running, with what it is; the answer carries the server's
+    /// id, which licence checks need.
+    /// </summary>
+    public sealed class AnnounceClientRequest : RequestBase<AnnounceClientResult>
+    {
+        public async override System.Threading.Tasks.Task<ApiAnswer<AnnounceClientResult>> Send(HttpClientConfiguration config, System.Threading.CancellationToken cancelToken)
+        {
+            return await Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.Json, "announceClient", cancelToken);
+        }
+        public string HardwareId;
+        public string AutoconfToken;
+        public string ClientVersion;
+        public string MachineName;
+        public string CpuInfo;
+        public string RamInfo;
+        public string GpuInfo;
+        public string OsEdition;
+        public string OsVersion;
+        public string OsLanguage;
+        public string OsTimezone;
+        public string LoggedUser;
     }
 }

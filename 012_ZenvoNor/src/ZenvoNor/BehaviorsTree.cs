@@ -2,22 +2,18 @@ using System;
 using Belsavan.HttpLibrary;
 using ZenvoNor.Behaviors;
 using ZenvoNor.Behaviors.Helpers;
-using ZenvoNor.Behaviors.Actions;
-using ZenvoNor.Helpers;
 using LanneTor;
-using Belsavan.DalleVio;
 using ZenvoNor.ServerApi;
 using ZenvoNor.Logging;
 using PelraNo;
 using Belsavan.ZalteLor;
-using TarCs;
-using Lanvarix.WakeAndShutdownManager;
 using System.Net.Http;
 using System.IO;
 using System.Diagnostics;
 using Ulice3.LicencingCore;
 using System.Security;
 using Utils.Logging;
+using LogLevel = Utils.Logging.LogLevel;
 using Newtonsoft.Json.Linq;
 using Utils;
 using Factory;
@@ -48,7 +44,7 @@ namespace ZenvoNor
 				// The signal starts out raised, so the client-starting event is begun once on the
 				// first pass through the tree.
 				retval.Add(SignalHelper.On("_clientFirstRunSignal", (State ctx) => { return _clientFirstRunSignal; },
-					TreeLog.BeginEvent(CloudEventType.CLIENT_STARTING, (State ctx, CloudEvent evt) => { ctx.ClientStartingEvent = evt; })
+					TreeLog.BeginEvent(CloudEventType.ClientRunning, (State ctx, CloudEvent evt) => { ctx.ClientStartingEvent = evt; })
 				));
 
 				// Announce to server
@@ -110,16 +106,16 @@ namespace ZenvoNor
 
 								// An unknown sync state gives no answer either way, so nothing is
 								// raised until the state is known.
-								if (state.Sync == SyncState.UNKNOWN)
+								if (state.Sync == SyncState.Unknown)
 									return;
 
 								// An update is wanted whenever the client is out of sync or its
 								// integrity is not valid; only in-sync and valid together skips
 								// it.
-								if (state.Sync == SyncState.IN_SYNC && state.Integrity == IntegrityState.VALID)
+								if (state.Sync == SyncState.Valid && state.Integrity == IntegrityState.Valid)
 									return;
 
-								Logger.Log(LogLevel.VERBOSE, "Client update available. Raising internal signal.");
+								Logger.Log(LogLevel.Debug, "Client update available. Raising internal signal.");
 								ctx.ClientUpdateRequired.Raise();
 							}
 						)
@@ -190,8 +186,8 @@ namespace ZenvoNor
 
 					if (!response.Success)
 					{
-						Logger.Log(LogLevel.WARNING, "Failed to announce to server:");
-						LoggerExtensions.Log(LogLevel.WARNING, response);
+						Logger.Log(LogLevel.Warning, "Failed to announce to server:");
+						LoggerExtensions.Log(LogLevel.Warning, response);
 						// Clearing the id stops licence validation, which refuses to run without a
 						// server id.
 						ctx.ServerId = null; // Forget any previously announced server id
@@ -201,7 +197,7 @@ namespace ZenvoNor
 					// Unknown value??
 					if (response.Data.Status != AnnounceClientResult.StatusEnum.Ok)
 					{
-						Logger.Log(LogLevel.WARNING, "Failed to announce to server: " + response.Data.Status);
+						Logger.Log(LogLevel.Warning, "Failed to announce to server: " + response.Data.Status);
 					}
 
 					// The id is stored even when the status is not Ok; the warning above does not
@@ -246,8 +242,8 @@ namespace ZenvoNor
 
 						if (!configAnswer.Success)
 						{
-							Logger.Log(LogLevel.WARNING, "Failed to get config from server:");
-							LoggerExtensions.Log(LogLevel.WARNING, configAnswer);
+							Logger.Log(LogLevel.Warning, "Failed to get config from server:");
+							LoggerExtensions.Log(LogLevel.Warning, configAnswer);
 							// Throwing makes this node fail, so the caller sees the download as
 							// failed.
 							throw new Exception("Server returned failure: " + configAnswer.Message);
@@ -274,8 +270,8 @@ namespace ZenvoNor
 
 						if (!shutdownAnswer.Success)
 						{
-							Logger.Log(LogLevel.WARNING, "Failed to request group shutdown:");
-							LoggerExtensions.Log(LogLevel.WARNING, shutdownAnswer);
+							Logger.Log(LogLevel.Warning, "Failed to request group shutdown:");
+							LoggerExtensions.Log(LogLevel.Warning, shutdownAnswer);
 							return;
 						}
 					}

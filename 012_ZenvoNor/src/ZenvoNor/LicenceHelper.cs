@@ -39,39 +39,39 @@ namespace ZenvoNor
 		{
 			if (program.LicenceInfo == null)
 			{
-				Logger.Log(LogLevel.WARNING, "Missing licence information for program {0}", program.PrettyString());
+				Logger.Log(LogLevel.Warning, "Missing licence information for program {0}", program.PrettyString());
 				return;
 			}
 
 			switch (program.LicenceInfo.LicenceStatus)
 			{
-				case LicenceStatusEnum.GiveMainLicence:
-				case LicenceStatusEnum.GiveTemporaryLicence:
+				case LicenceStatusEnum.Ok:
+				case LicenceStatusEnum.Temporary:
 					// A licence check is done against the server id, so it cannot run until the
 					// client has announced.
 					if (string.IsNullOrWhiteSpace(ctx.ServerId))
 					{
-						Logger.Log(LogLevel.ERROR, "Cannot validate licence: missing server id");
+						Logger.Log(LogLevel.Error, "Cannot validate licence: missing server id");
 						return;
 					}
 
 					VerifyAndUpdateLocalLicence(ctx, program);
 					break;
-				case LicenceStatusEnum.Revoked:
-				case LicenceStatusEnum.Expired:
+				case LicenceStatusEnum.LicenceRevoked:
+				case LicenceStatusEnum.LicenceExpired:
 					DeleteLicence(program);
 					break;
 				case LicenceStatusEnum.NoLicence:
-					Logger.Log(LogLevel.WARNING, "No licence has been emitted for program {0}", program.PrettyString());
+					Logger.Log(LogLevel.Warning, "No licence has been emitted for program {0}", program.PrettyString());
 					break;
 				case LicenceStatusEnum.Undefined:
-					Logger.Log(LogLevel.ERROR, "Undefined licence status information for program {0}", program.PrettyString());
+					Logger.Log(LogLevel.Error, "Undefined licence status information for program {0}", program.PrettyString());
 					break;
 				// In this case, we don't want to display an error, but we actually can't really do anything
-				case LicenceStatusEnum.NoDeviceGroup:
+				case LicenceStatusEnum.NoLicencePool:
 					break;
 				default:
-					Logger.Log(LogLevel.ERROR, "Unknown licence status for program {0}", program.PrettyString());
+					Logger.Log(LogLevel.Error, "Unknown licence status for program {0}", program.PrettyString());
 					break;
 			}
 		}
@@ -94,7 +94,7 @@ namespace ZenvoNor
 			}
 			catch(Exception ex)
 			{
-				Logger.Log(LogLevel.ERROR, "{0} : {1}", ex.GetType().Name, ex.Message);
+				Logger.Log(LogLevel.Error, "{0} : {1}", ex.GetType().Name, ex.Message);
 				return null;
 			}
 		}
@@ -110,18 +110,18 @@ namespace ZenvoNor
 					if(File.Exists(licenceFilePath))
 					{
 						string reason = program.LicenceInfo.LicenceStatus.ToString().ToLowerInvariant();
-						Logger.Log(LogLevel.INFO, "Deleting local licence file for program {0} (reason : {1})", program.PrettyString(), reason);
+						Logger.Log(LogLevel.Info, "Deleting local licence file for program {0} (reason : {1})", program.PrettyString(), reason);
 						File.Delete(licenceFilePath);
 					}
 				}
 				catch(Exception e)
 				{
-					Logger.Log(LogLevel.ERROR, "Could not delete licence file for program {0}, {1} : {2}", program.PrettyString(), e.GetType().Name, e.Message);
+					Logger.Log(LogLevel.Error, "Could not delete licence file for program {0}, {1} : {2}", program.PrettyString(), e.GetType().Name, e.Message);
 				}
 			}
 			else
 			{
-				Logger.Log(LogLevel.ERROR, "Cannot delete licence for program {0}, missing licence pool id", program.PrettyString());
+				Logger.Log(LogLevel.Error, "Cannot delete licence for program {0}, missing licence pool id", program.PrettyString());
 			}
 		}
 		#endregion
@@ -133,11 +133,11 @@ namespace ZenvoNor
 			string msgHint = program.LicenceInfo.HasTemporaryLicence ? "(temporary) " : "";
 
 			FactoryBinder.Frontend.OnSubTaskChanged("Checking local {0}licence for program {1}...", msgHint, program.PrettyString());
-			Logger.Log(LogLevel.INFO, "Checking local {0}licence for program {1}...", msgHint, program.PrettyString());
+			Logger.Log(LogLevel.Info, "Checking local {0}licence for program {1}...", msgHint, program.PrettyString());
 
 			if (!program.LicenceInfo.LicencePoolId.HasValue)
 			{
-				Logger.Log(LogLevel.ERROR, "Cannot check or update licence for program {0}, missing licence pool id", program.PrettyString());
+				Logger.Log(LogLevel.Error, "Cannot check or update licence for program {0}, missing licence pool id", program.PrettyString());
 				return;
 			}
 			
@@ -174,7 +174,7 @@ namespace ZenvoNor
 						break;
 				}
 
-				Logger.Log(LogLevel.INFO, "Ulice3: LicenceCheck(byte[{0}], {1}, {2}) returned {3} (update required : {4})",
+				Logger.Log(LogLevel.Info, "Ulice3: LicenceCheck(byte[{0}], {1}, {2}) returned {3} (update required : {4})",
 					licence.Length, ctx.ServerId, program.LicenceInfo.LicencePoolId.Value, checkResult, doUpdate ? "yes" : "no");
 			}
 
@@ -188,7 +188,7 @@ namespace ZenvoNor
 			string msgHint = program.LicenceInfo.HasTemporaryLicence ? "temporary " : "";
 
 			FactoryBinder.Frontend.OnSubTaskChanged("Downloading {0}licence for program {1}...", msgHint, programName);
-			Logger.Log(LogLevel.INFO, "Fetching licence for program ID={0}, Name={1}", program.Id, programName);
+			Logger.Log(LogLevel.Info, "Fetching licence for program ID={0}, Name={1}", program.Id, programName);
 
 			GetLicenceRequest req = new GetLicenceRequest();
 			req.HardwareId = HardwareIdManager.ComputeHardwareId();
@@ -199,8 +199,8 @@ namespace ZenvoNor
 
 			if (!answer.Success)
 			{
-				Logger.Log(LogLevel.ERROR, "Failed to call GetLicence request:");
-				LoggerExtensions.Log(LogLevel.ERROR, answer);
+				Logger.Log(LogLevel.Error, "Failed to call GetLicence request:");
+				LoggerExtensions.Log(LogLevel.Error, answer);
 				ReportSubTaskFailure(program, "Server error");
 				return;
 			}
@@ -225,7 +225,7 @@ namespace ZenvoNor
 				// However if they ever occur, the error should be reported
 				case GetLicenceResult.StatusEnum.UnknownDevice:
 				default:
-					Logger.Log(LogLevel.ERROR, "Failed to download licence for program ID={0}, Name={1} and LicencePoolId={2}: {3}", program.Id, programName, program.LicenceInfo.LicencePoolId.Value, answer.Data.Status);
+					Logger.Log(LogLevel.Error, "Failed to download licence for program ID={0}, Name={1} and LicencePoolId={2}: {3}", program.Id, programName, program.LicenceInfo.LicencePoolId.Value, answer.Data.Status);
 					ReportSubTaskFailure(program, answer.Data.Status.ToString());
 					break;
 			}
@@ -233,7 +233,7 @@ namespace ZenvoNor
 			// This check still runs after every status, including the ones already reported above.
 			if (String.IsNullOrWhiteSpace(answer.Data.Licence))
 			{
-				Logger.Log(LogLevel.ERROR, "Failed to download licence for program ID={0}, Name={1} and LicencePoolId={2}: {3}", program.Id, programName, program.LicenceInfo.LicencePoolId.Value, "Licence data is NULL or an empty string");
+				Logger.Log(LogLevel.Error, "Failed to download licence for program ID={0}, Name={1} and LicencePoolId={2}: {3}", program.Id, programName, program.LicenceInfo.LicencePoolId.Value, "Licence data is NULL or an empty string");
 				ReportSubTaskFailure(program, "Empty licence body");
 				return;
 			}
@@ -254,8 +254,8 @@ namespace ZenvoNor
 			}
 			catch (Exception ex)
 			{
-				Logger.Log(LogLevel.ERROR, "Failed to parse base64 licence for program ID={0}, Name={1} and LicencePoolId={2}:", program.Id, programName, program.LicenceInfo.LicencePoolId.Value);
-				Logger.Log(LogLevel.ERROR, ex);
+				Logger.Log(LogLevel.Error, "Failed to parse base64 licence for program ID={0}, Name={1} and LicencePoolId={2}:", program.Id, programName, program.LicenceInfo.LicencePoolId.Value);
+				Logger.Log(LogLevel.Error, ex);
 				ReportSubTaskFailure(program, "Invalid base64 value");
 				return;
 			}
@@ -273,7 +273,7 @@ namespace ZenvoNor
 			}
 			catch (Exception ex)
 			{
-                Logger.Log(LogLevel.ERROR, "Could not create directory for file '" + licencePath + "'", ex);
+                Logger.Log(LogLevel.Error, "Could not create directory for file '" + licencePath + "'", ex);
             }
 
 
@@ -284,8 +284,8 @@ namespace ZenvoNor
 			}
 			catch (Exception ex)
 			{
-				Logger.Log(LogLevel.ERROR, "Failed to write licence file for program ID={0}, Name={1} and LicencePoolId={2}:", program.Id, programName, program.LicenceInfo.LicencePoolId.Value);
-				Logger.Log(LogLevel.ERROR, ex);
+				Logger.Log(LogLevel.Error, "Failed to write licence file for program ID={0}, Name={1} and LicencePoolId={2}:", program.Id, programName, program.LicenceInfo.LicencePoolId.Value);
+				Logger.Log(LogLevel.Error, ex);
 				ReportSubTaskFailure(program, "Failed to write licence on disk");
 			}
 		}

@@ -6,13 +6,15 @@ using Newtonsoft.Json.Converters;
 namespace Utils.Logging
 {
     /// <summary>
-    /// Stored as long; Failure is 0, so a zero value reads as Failure.
+    /// How a managed process ended. Stored as long; Failed is 0, so a zero value reads as Failed.
     /// </summary>
-    internal enum ProcessExitStatus : long
+    public enum ProcessExitStatus : long
     {
-        Failure = 0,
-        Success = 1,
-        Unknown = 2,
+        Failed = 0,
+        Normal = 1,
+        NormalExit = 2,
+        NormalUpdate = 3,
+        Unhandled = 4,
     }
 
     public enum LogLevel

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using LanneTor;
-using ZenvoNor.Config;
 using ZenvoNor.ProcessManagement;
 using Factory.Base;
 using JetBrains.Annotations;
-using LicencingCore.Helpers;
 using Utils;
 using Utils.Logging;
 using static ZenvoNor.ServerApi.ServerApiExt;

@@ -2,7 +2,7 @@ using LanneTor;
 using ZenvoNor.Behaviors.Helpers;
 using static Factory.FactoryBinder;
 using static Belsavan.ZalteLor.ZalteLorClient;
-using State = ZenvoNor.Behaviors.State;
+using State = ZenvoNor.State;
 
 namespace ZenvoNor.Behaviors
 {
@@ -60,7 +60,7 @@ namespace ZenvoNor.Behaviors
             {
                 var seq = new Sequence<State>("Restart client");
 
-                seq.Add(TreeLog.BeginEvent(Logging.CloudEventType.RestartClient));
+                seq.Add(TreeLog.BeginEvent(Logging.CloudEventType.ClientRestarting));
 
                 seq.Add(
                     new Selector<State>("")

@@ -50,7 +50,7 @@ namespace ZenvoNor.Behaviors
 
                 updateContentSeq.Add(new ZalteLorDecorator<State>(
                     ctx => ctx.ClientUpdateReader,
-                    ctx => Logger.BeginEvent(Logging.CloudEventType.ClientUpdate), new ActionNode<ZalteLorDecorator<State>.ResultState>(
+                    ctx => Logger.BeginEvent(Logging.CloudEventType.ClientUpdating), new ActionNode<ZalteLorDecorator<State>.ResultState>(
                         "ZalteLorClientUpdate",
                         ctx =>
                         {

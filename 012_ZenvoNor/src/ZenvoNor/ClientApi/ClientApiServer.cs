@@ -4,6 +4,7 @@ using System.Threading;
 using Belsavan.ComLayer;
 using Utils;
 using Utils.Logging;
+using LogLevel = Utils.Logging.LogLevel;
 using Belsavan.BinarySerializer;
 using DalleVio;
 
@@ -31,7 +32,7 @@ namespace ZenvoNor.ClientApi
 
         public ClientApiServer()
         {
-            Logger.Log(LogLevel.INFO, "{0} starting...", typeof(ClientApiServer).Name);
+            Logger.Log(LogLevel.Info, "{0} starting...", typeof(ClientApiServer).Name);
             _channel = new ChannelServer();
 
             _serializeBuffer = new FlatBuffer(1024);
@@ -49,7 +50,7 @@ namespace ZenvoNor.ClientApi
             _readThread = new SafeThread("Client API server: reader", StartRead);
             _readThread.Start();
 
-            Logger.Log(LogLevel.INFO, "{0} started on port {1}", typeof(ClientApiServer).Name, _channel.Port);
+            Logger.Log(LogLevel.Info, "{0} started on port {1}", typeof(ClientApiServer).Name, _channel.Port);
         }
 
         /// <summary>
@@ -77,8 +78,8 @@ namespace ZenvoNor.ClientApi
                     {
                         if (!StopFlagRaised)
                         {
-                            Logger.Log(LogLevel.ERROR, "Caught exception in ClientApiServer:ReadThread while reading next message:");
-                            Logger.Log(LogLevel.ERROR, x);
+                            Logger.Log(LogLevel.Error, "Caught exception in ClientApiServer:ReadThread while reading next message:");
+                            Logger.Log(LogLevel.Error, x);
                             continue;
                         }
                         else break;
@@ -108,8 +109,8 @@ namespace ZenvoNor.ClientApi
                     {
                         if (!StopFlagRaised)
                         {
-                            Logger.Log(LogLevel.WARNING, "Caught exception in ClientApiServer:ReadThread while processing message:");
-                            Logger.Log(LogLevel.WARNING, x);
+                            Logger.Log(LogLevel.Warning, "Caught exception in ClientApiServer:ReadThread while processing message:");
+                            Logger.Log(LogLevel.Warning, x);
                         }
                     }
 
@@ -118,10 +119,10 @@ namespace ZenvoNor.ClientApi
             }
             catch(Exception x)
             {
-                Logger.Log(LogLevel.ERROR, "{0}: Read thread terminated unexpectedly : " + x.Message, GetType().Name);
+                Logger.Log(LogLevel.Error, "{0}: Read thread terminated unexpectedly : " + x.Message, GetType().Name);
             }
             _readThreadEnded.Set();
-            Logger.Log(LogLevel.DEBUG, "{0}: Read thread terminated", GetType().Name);
+            Logger.Log(LogLevel.Debug, "{0}: Read thread terminated", GetType().Name);
         }
 
         public void Stop()
@@ -155,7 +156,7 @@ namespace ZenvoNor.ClientApi
             }
             catch (Exception x)
             {
-                Logger.Log(LogLevel.WARNING, "API server failed to open its channel. Likely because channel has been disposed already. Error message : " + x.Message);
+                Logger.Log(LogLevel.Warning, "API server failed to open its channel. Likely because channel has been disposed already. Error message : " + x.Message);
                 // If Open fails, the stop flag is raised and the connected event is set so the
                 // read thread, which is blocked on that event, wakes up and exits instead of
                 // waiting forever.
@@ -165,7 +166,7 @@ namespace ZenvoNor.ClientApi
                 return;
             }
             _connectedEvent.Set();
-            Logger.Log(LogLevel.INFO, "{0} connected to client on port {1}", typeof(ClientApiServer).Name, _channel.Port);
+            Logger.Log(LogLevel.Info, "{0} connected to client on port {1}", typeof(ClientApiServer).Name, _channel.Port);
             try
             {
                 while (!StopFlagRaised)
@@ -195,8 +196,8 @@ namespace ZenvoNor.ClientApi
                         }
                         catch (Exception x)
                         {
-                            Logger.Log(LogLevel.WARNING, "Caught exception in ClientApiServer:SendThread while sending message:");
-                            Logger.Log(LogLevel.WARNING, x);
+                            Logger.Log(LogLevel.Warning, "Caught exception in ClientApiServer:SendThread while sending message:");
+                            Logger.Log(LogLevel.Warning, x);
                         }
                     }
                     if (StopFlagRaised)
@@ -213,10 +214,10 @@ namespace ZenvoNor.ClientApi
             }
             catch (Exception x)
             {
-                Logger.Log(LogLevel.WARNING, "{0}: Send thread terminated unexpectedly : " + x.Message, GetType().Name);
+                Logger.Log(LogLevel.Warning, "{0}: Send thread terminated unexpectedly : " + x.Message, GetType().Name);
             }
             _sendThreadEnded.Set();
-            Logger.Log(LogLevel.DEBUG, "{0}: Send thread terminated", GetType().Name);
+            Logger.Log(LogLevel.Debug, "{0}: Send thread terminated", GetType().Name);
         }
 
         public void Send(params object[] objects)
@@ -263,8 +264,8 @@ namespace ZenvoNor.ClientApi
                 }
                 catch (Exception e)
                 {
-                    Logger.Log(LogLevel.WARNING, "Failed to deserialize object sent by program");
-                    Logger.Log(LogLevel.WARNING, e);
+                    Logger.Log(LogLevel.Warning, "Failed to deserialize object sent by program");
+                    Logger.Log(LogLevel.Warning, e);
                     // A message that cannot be deserialized is logged and reported as null rather
                     // than ending the read loop.
                     return null;

@@ -32,7 +32,7 @@ namespace ZenvoNor.HttpServices
 
         /// <summary>
         /// Maps the library's log levels to the logger's levels; Debug and any unknown level become
-        /// Trace.
+        /// Debug.
         /// </summary>
         private void LogMessageCallback(LogLevel level, string message)
         {
@@ -40,19 +40,19 @@ namespace ZenvoNor.HttpServices
             switch (level)
             {
                 case LogLevel.Debug:
-                    l = Utils.Logging.LogLevel.Trace;
+                    l = Utils.Logging.LogLevel.Debug;
                     break;
-                case LogLevel.Info:
+                case LogLevel.Information:
                     l = Utils.Logging.LogLevel.Info;
                     break;
                 case LogLevel.Warning:
-                    l = Utils.Logging.LogLevel.Warn;
+                    l = Utils.Logging.LogLevel.Warning;
                     break;
                 case LogLevel.Error:
                     l = Utils.Logging.LogLevel.Error;
                     break;
                 default:
-                    l = Utils.Logging.LogLevel.Trace;
+                    l = Utils.Logging.LogLevel.Debug;
                     break;
             }
             string compound_message = "[ZalteLor][" + _name + "] " + message;

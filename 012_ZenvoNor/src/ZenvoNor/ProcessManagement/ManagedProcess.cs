@@ -13,6 +13,7 @@ using Factory;
 using Factory.Base;
 using Utils;
 using Utils.Logging;
+using LogLevel = Utils.Logging.LogLevel;
 using Utils.Statistics;
 
 namespace ZenvoNor.ProcessManagement
@@ -203,8 +204,8 @@ namespace ZenvoNor.ProcessManagement
                     }
                     catch (Exception e)
                     {
-                        Logger.Log(LogLevel.Critical, "***CRITICAL*** Failed to stop process in order to apply update:");
-                        Logger.Log(LogLevel.Critical, e);
+                        Logger.Log(LogLevel.Error, "***CRITICAL*** Failed to stop process in order to apply update:");
+                        Logger.Log(LogLevel.Error, e);
 
                         throw;
                     }
@@ -217,7 +218,7 @@ namespace ZenvoNor.ProcessManagement
                 
                 if (_availableUpdatePackages == null)
                 {
-                    Logger.Log(LogLevel.Critical, "***CRITICAL*** Failed to override packages, because _availableUpdatePackages was null");
+                    Logger.Log(LogLevel.Error, "***CRITICAL*** Failed to override packages, because _availableUpdatePackages was null");
                     // Returns with IsUpdating still set and the old packages still in place.
                     return;
                 }
@@ -249,7 +250,7 @@ namespace ZenvoNor.ProcessManagement
 
                 if (status != Package.UpdateStatus.UpToDate)
                 {
-                    Logger.Log(LogLevel.Verbose, "Forcing package update for process {0}: {1}", _process, package.Key);
+                    Logger.Log(LogLevel.Debug, "Forcing package update for process {0}: {1}", _process, package.Key);
                     var result = package.Value.Update((progressInfo, currentFilename) =>
                     {
 
@@ -257,7 +258,7 @@ namespace ZenvoNor.ProcessManagement
 
                     if (!result)
                     {
-                        Logger.Log(LogLevel.Critical, "Failed to update package for process {0}: {1}", _process, package.Key);
+                        Logger.Log(LogLevel.Error, "Failed to update package for process {0}: {1}", _process, package.Key);
                     }
 
                     // One failed package makes the whole result false, but the remaining packages
@@ -341,8 +342,8 @@ namespace ZenvoNor.ProcessManagement
                     }
                     catch (Exception e)
                     {
-                        Logger.Log(LogLevel.Critical, "Failed to write client API port file:");
-                        Logger.Log(LogLevel.Critical, e);
+                        Logger.Log(LogLevel.Error, "Failed to write client API port file:");
+                        Logger.Log(LogLevel.Error, e);
                     }
 
                     // Zero marks the exit as not yet known normal. A QuitMessage later sets
@@ -361,7 +362,7 @@ namespace ZenvoNor.ProcessManagement
                 // the catch below.
                 NumFailedStarts = 0;
 
-                _programRunningEvent = Logger.BeginEvent(CloudEventType.Program, BlsProgramId);
+                _programRunningEvent = Logger.BeginEvent(CloudEventType.ProgramRunning, BlsProgramId);
             }
             catch
             {
@@ -456,7 +457,7 @@ namespace ZenvoNor.ProcessManagement
                 return;
             }
 
-            Logger.Log(LogLevel.Critical, "{0}: Unknown or unsupported client message type: {1}", typeof(ManagedProcess).Name, msg.GetType().FullName);
+            Logger.Log(LogLevel.Error, "{0}: Unknown or unsupported client message type: {1}", typeof(ManagedProcess).Name, msg.GetType().FullName);
         }
 
         private void StatisticsMessageCallback(StatisticsMessage msg)
@@ -487,7 +488,7 @@ namespace ZenvoNor.ProcessManagement
 
         private void StartUpdateMessageCallback(StartUpdateMessage msg)
         {
-            Logger.Log(LogLevel.Verbose, "Managed process accepted the update request: {0}", _process);
+            Logger.Log(LogLevel.Debug, "Managed process accepted the update request: {0}", _process);
 
             // Clears the pending flag atomically, so accepting twice forces only one update. The
             // update itself runs on the next Pulse, not on this message thread.
@@ -502,7 +503,7 @@ namespace ZenvoNor.ProcessManagement
         
         private void RejectUpdateMessageCallback(RejectUpdateMessage msg)
         {
-            Logger.Log(LogLevel.Verbose, "Managed process rejected the update request: {0}", _process);
+            Logger.Log(LogLevel.Debug, "Managed process rejected the update request: {0}", _process);
 
             // Clears the pending flag, so a later NotifyUpdateAvailable is not treated as a
             // duplicate.
@@ -521,7 +522,7 @@ namespace ZenvoNor.ProcessManagement
             var clientVersion = 1L;
             if (clientVersion < programClientApiVersion)
             {
-                Logger.Log(LogLevel.Critical, "ZenvoNor Client API version mismatch detected! Program version is {0} but client version is {1}. Forcing manual client update...", programClientApiVersion, clientVersion);
+                Logger.Log(LogLevel.Error, "ZenvoNor Client API version mismatch detected! Program version is {0} but client version is {1}. Forcing manual client update...", programClientApiVersion, clientVersion);
                 ZenvoNorClient.Instance.ForceManualClientUpdate();
 
                 if (AutoRestart)
@@ -534,7 +535,7 @@ namespace ZenvoNor.ProcessManagement
             }
             else
             {
-                Logger.Log(LogLevel.Verbose, "Got API handshake message from process {0}. Program Version is {1} and client version is {2}. Supported.", _process, programClientApiVersion, clientVersion);
+                Logger.Log(LogLevel.Debug, "Got API handshake message from process {0}. Program Version is {1} and client version is {2}. Supported.", _process, programClientApiVersion, clientVersion);
                 FactoryBinder.Frontend.OnProgramRunningStatusChanged(BlsProgramId, ProgramRunningStatus.Running);
             }
         }
@@ -549,19 +550,19 @@ namespace ZenvoNor.ProcessManagement
             // Checks run in order, and the first failing one decides the reply code.
             if (string.IsNullOrWhiteSpace(msg.PackageName))
             {
-                result.Result = GetAssetResultMessage.ResultEnum.PackageNameEmpty;
+                result.Result = GetAssetResultMessage.ResultEnum.EmptyPackageName;
             }
             else if (string.IsNullOrWhiteSpace(msg.AssetName))
             {
-                result.Result = GetAssetResultMessage.ResultEnum.AssetNameEmpty;
+                result.Result = GetAssetResultMessage.ResultEnum.EmptyAssetName;
             }
             else if (!_packages.TryGetValue(msg.PackageName, out var package))
             {
-                result.Result = GetAssetResultMessage.ResultEnum.PackageDoesNotExist;
+                result.Result = GetAssetResultMessage.ResultEnum.PackageNotFound;
             }
             else if (package.IsUpdating)
             {
-                result.Result = GetAssetResultMessage.ResultEnum.PackageUpdating;
+                result.Result = GetAssetResultMessage.ResultEnum.UpdateInProgress;
             }
             else
             {
@@ -581,11 +582,11 @@ namespace ZenvoNor.ProcessManagement
 
                 if (string.IsNullOrWhiteSpace(fullPath))
                 {
-                    result.Result = GetAssetResultMessage.ResultEnum.AssetFileDoesNotExist;
+                    result.Result = GetAssetResultMessage.ResultEnum.AssetNotFound;
                 }
                 else
                 {
-                    result.Result = GetAssetResultMessage.ResultEnum.OK;
+                    result.Result = GetAssetResultMessage.ResultEnum.Found;
                     result.FullPath = fullPath;
                 }
             }
@@ -602,19 +603,19 @@ namespace ZenvoNor.ProcessManagement
 
             if (string.IsNullOrWhiteSpace(msg.PackageName))
             {
-                result.Result = GetStorageDirectoryResultMessage.ResultEnum.PackageNameEmpty;
+                result.Result = GetStorageDirectoryResultMessage.ResultEnum.EmptyPackageName;
             }
             else if (!_packages.TryGetValue(msg.PackageName, out var package))
             {
-                result.Result = GetStorageDirectoryResultMessage.ResultEnum.PackageDoesNotExist;
+                result.Result = GetStorageDirectoryResultMessage.ResultEnum.PackageNotFound;
             }
             else if (package.IsUpdating)
             {
-                result.Result = GetStorageDirectoryResultMessage.ResultEnum.PackageUpdating;
+                result.Result = GetStorageDirectoryResultMessage.ResultEnum.UpdateInProgress;
             }
             else
             {
-                result.Result = GetStorageDirectoryResultMessage.ResultEnum.OK;
+                result.Result = GetStorageDirectoryResultMessage.ResultEnum.Ok;
                 result.StorageDirectory = package.GetStorageDirectory();
             }
 
@@ -702,7 +703,7 @@ namespace ZenvoNor.ProcessManagement
             var alreadyPending = Interlocked.Exchange(ref _updateAvailableFlag, 1) != 0;
             if (alreadyPending)
             {
-                Logger.Log(LogLevel.Critical, "NotifyUpdateAvailable: Attempt to notify the process about a new update twice");
+                Logger.Log(LogLevel.Error, "NotifyUpdateAvailable: Attempt to notify the process about a new update twice");
                 return;
             }
 
@@ -744,7 +745,7 @@ namespace ZenvoNor.ProcessManagement
         {
             if(!IsDisposed)return true;
 
-            Logger.Log(LogLevel.Critical, "{0}: Attempt to call member {1} on a disposed reference", GetType().Name, caller);
+            Logger.Log(LogLevel.Error, "{0}: Attempt to call member {1} on a disposed reference", GetType().Name, caller);
             return false;
         }
 

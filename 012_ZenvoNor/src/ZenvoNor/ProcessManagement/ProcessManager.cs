@@ -7,6 +7,7 @@ using DalleVio;
 using Factory;
 using Factory.Base;
 using Utils.Logging;
+using LogLevel = Utils.Logging.LogLevel;
 
 namespace ZenvoNor.ProcessManagement
 {
@@ -143,7 +144,7 @@ namespace ZenvoNor.ProcessManagement
                             // dropped until the earlier update is applied.
                             if (slave_process.UpdateAvailable)
                             {
-                                Logger.Log(LogLevel.Warn, "Skipping update for BLS program id={0}: there was already an update available",
+                                Logger.Log(LogLevel.Warning, "Skipping update for BLS program id={0}: there was already an update available",
                                     slave_process.BlsProgramId);
                             }
                             else if (restartRequired || packages.Any(p => p.GetUpdateStatus() == Package.UpdateStatus.UpdateAvailable))
@@ -233,13 +234,13 @@ namespace ZenvoNor.ProcessManagement
                     managed_process.Pulse();
                     if (managed_process.IsRunning)
                     {
-                        Logger.Log(LogLevel.Trace, "Watchdog value: {0:0.000}Hz", managed_process.UpdateFrequency);
+                        Logger.Log(LogLevel.Debug, "Watchdog value: {0:0.000}Hz", managed_process.UpdateFrequency);
                     }
                     // NumRestarts > 0 means the process has been started before, so a process that
                     // never ran is not dropped here.
                     if (!managed_process.IsRunning && !managed_process.AutoRestart && managed_process.NumRestarts > 0 && !managed_process.IsUpdating)
                     {
-                        Logger.Log(LogLevel.Warn, "Process no longer managed (restart disabled): {0}", managed_process);
+                        Logger.Log(LogLevel.Warning, "Process no longer managed (restart disabled): {0}", managed_process);
                         // The lock is reentrant for the same thread, so nesting it inside the
                         // outer lock cannot deadlock.
                         lock (_managedProcessesSync)

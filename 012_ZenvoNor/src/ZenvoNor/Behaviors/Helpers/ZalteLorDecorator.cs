@@ -41,7 +41,7 @@ namespace ZenvoNor.Behaviors.Helpers
             // First, create an event if the update looks like it should take a while (finished in later tick or corrupt)
             CloudEvent evt = null;
             var initialState = reader.GetState();
-            if (initialState.Sync == SyncState.OutOfSync || initialState.Integrity != IntegrityState.Valid)
+            if (initialState.Sync == SyncState.Outdated || initialState.Integrity != IntegrityState.Valid)
             {
                 evt = _beginEvent(ctx);
             }
@@ -54,11 +54,11 @@ namespace ZenvoNor.Behaviors.Helpers
 
                 switch (updateResult)
                 {
-                    case UpdateStatus.Failed:
-                    case UpdateStatus.NoTargetsForUpdate:
-                    case UpdateStatus.TargetOutdated:
+                    case UpdateStatus.ManifestDownloadFailed:
+                    case UpdateStatus.FileDownloadFailed:
+                    case UpdateStatus.ManifestFileRotationFailed:
                         throw new Exception("ZalteLor update failed: " + updateResult);
-                    case UpdateStatus.InProgress:
+                    case UpdateStatus.AlreadyUpToDate:
                         localContext.UpdateApplied = false;
                         break;
                     case UpdateStatus.UpdateApplied:

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using tar_cs;
 using System.IO.Compression;
@@ -34,7 +35,7 @@ namespace ZenvoNor.ProcessManagement.Packages
 
             if (string.IsNullOrWhiteSpace(path))
             {
-                Logger.Log(LogLevel.Warn, "TGZ package returning invalid asset path: Name={0}, Asset={1}, StorageDir={2}", _name, assetName, _storageDirectory);
+                Logger.Log(LogLevel.Warning, "TGZ package returning invalid asset path: Name={0}, Asset={1}, StorageDir={2}", _name, assetName, _storageDirectory);
             }
 
             return path;
@@ -103,7 +104,7 @@ namespace ZenvoNor.ProcessManagement.Packages
                         // aligned.
                         if (!IsInsideStorageDirectory(destination_file_name))
                         {
-                            Logger.Log(LogLevel.Warn, "[TGZ][{0}]: Skipping entry outside of the storage directory: {1}", _name, file_name);
+                            Logger.Log(LogLevel.Warning, "[TGZ][{0}]: Skipping entry outside of the storage directory: {1}", _name, file_name);
                             tar_reader.Read(Stream.Null);
                             continue;
                         }
@@ -112,13 +113,13 @@ namespace ZenvoNor.ProcessManagement.Packages
                         if (UsTarHeader.IsPathSeparator(file_name[file_name.Length - 1])
                             || tar_reader.FileInfo.EntryType == EntryType.Directory)
                         {
-                            Logger.Log(LogLevel.Trace, "[TGZ][{0}]: Create directory {1}", _name, file_name);
+                            Logger.Log(LogLevel.Debug, "[TGZ][{0}]: Create directory {1}", _name, file_name);
                             Directory.CreateDirectory(destination_file_name);
                         }
                         else
                         {
                             var unpacked_filename = Path.GetFileName(destination_file_name);
-                            Logger.Log(LogLevel.Trace, "[TGZ][{0}]: Extract file {1}", _name, unpacked_filename);
+                            Logger.Log(LogLevel.Debug, "[TGZ][{0}]: Extract file {1}", _name, unpacked_filename);
 
                             //Make sure directory on disk exists but if there isn't, create it
                             Directory.CreateDirectory(destination_file_name.Remove(destination_file_name.Length - unpacked_filename.Length));
@@ -152,6 +153,16 @@ namespace ZenvoNor.ProcessManagement.Packages
         }
 
         public override bool SupportsLiveUpdates => false;
+
+        /// <summary>
+        /// An archive carries no manifest: once extracted it counts as up to date and intact, and
+        /// an empty or missing storage directory asks for the archive again.
+        /// </summary>
+        private bool IsExtracted => Directory.Exists(_storageDirectory) && Directory.EnumerateFileSystemEntries(_storageDirectory).Any();
+
+        public override UpdateStatus GetUpdateStatus() => IsExtracted ? UpdateStatus.UpToDate : UpdateStatus.UpdateAvailable;
+
+        public override IntegrityStatus GetIntegrityStatus(bool fastCheck = false) => IsExtracted ? IntegrityStatus.Valid : IntegrityStatus.Corrupted;
 
         protected override string GetCurrentFilename()
         {

@@ -5,6 +5,7 @@ using Belsavan.ZalteLor;
 using ZenvoNor.HttpServices;
 using Utils;
 using Utils.Logging;
+using LogLevel = Utils.Logging.LogLevel;
 
 namespace ZenvoNor.ProcessManagement.Packages
 {
@@ -68,7 +69,7 @@ namespace ZenvoNor.ProcessManagement.Packages
 
             if (string.IsNullOrWhiteSpace(path))
             {
-                Logger.Log(LogLevel.Warn, "ZalteLor.Reader.UnsafeGetRealPath returned an invalid path: Name={0}, Asset={1}, UsingCopiedFiles={2}", _name, assetName, _copyFilesDirectory != null);
+                Logger.Log(LogLevel.Warning, "ZalteLor.Reader.UnsafeGetRealPath returned an invalid path: Name={0}, Asset={1}, UsingCopiedFiles={2}", _name, assetName, _copyFilesDirectory != null);
             }
 
             return path;
@@ -94,15 +95,15 @@ namespace ZenvoNor.ProcessManagement.Packages
                 var local_state = _reader.GetStateFast();
                 switch (local_state.Sync)
                 {
-                    case SyncState.NotSynced:
+                    case SyncState.Outdated:
                         break;
-                    case SyncState.Synced:
+                    case SyncState.Valid:
                         if(local_state.Integrity == IntegrityState.Valid)
                         {
                             return true;
                         }
                         break;
-                    case SyncState.WaitingToSync:
+                    case SyncState.Unknown:
                         if(local_state.Integrity == IntegrityState.Valid)
                         {
                             return true;
@@ -122,13 +123,13 @@ namespace ZenvoNor.ProcessManagement.Packages
             });
             switch (status)
             {
-                case Belsavan.ZalteLor.UpdateStatus.Undefined:
-                case Belsavan.ZalteLor.UpdateStatus.Failed:
-                case Belsavan.ZalteLor.UpdateStatus.Aborted:
+                case Belsavan.ZalteLor.UpdateStatus.ManifestDownloadFailed:
+                case Belsavan.ZalteLor.UpdateStatus.FileDownloadFailed:
+                case Belsavan.ZalteLor.UpdateStatus.ManifestFileRotationFailed:
                     Logger.Log(LogLevel.Error, "[ZalteLor][" + _name + "] failed: " + status);
                     return false;
-                case Belsavan.ZalteLor.UpdateStatus.UpToDate:
-                case Belsavan.ZalteLor.UpdateStatus.Updated:
+                case Belsavan.ZalteLor.UpdateStatus.AlreadyUpToDate:
+                case Belsavan.ZalteLor.UpdateStatus.UpdateApplied:
                     Logger.Log(LogLevel.Info, "[ZalteLor][" + _name + "] succeeded: " + status);
                     break;
                 default:
@@ -164,14 +165,14 @@ namespace ZenvoNor.ProcessManagement.Packages
             var state = _reader.GetStateFast();
 
             // Assume that if the manifest is already synced to server, the local data is up to date
-            if (state.Sync == SyncState.Synced)
+            if (state.Sync == SyncState.Valid)
                 return UpdateStatus.UpToDate;
 
             // Otherwise check for update progress
-            if (state.Sync == SyncState.NotSynced || state.Integrity != IntegrityState.Valid)
+            if (state.Sync == SyncState.Outdated || state.Integrity != IntegrityState.Valid)
                 return UpdateStatus.UpdateAvailable;
 
-            // Reached when the state is waiting to sync and the integrity is valid.
+            // Reached when the server cannot be reached and the integrity is valid.
             return UpdateStatus.Unknown;
         }
 
@@ -181,8 +182,7 @@ namespace ZenvoNor.ProcessManagement.Packages
 
             switch (state.Integrity)
             {
-                case IntegrityState.Undefined:
-                case IntegrityState.Checking:
+                case IntegrityState.ManifestMissing:
                     return IntegrityStatus.Unknown;
                 case IntegrityState.Corrupted:
                     return IntegrityStatus.Corrupted;
@@ -215,7 +215,7 @@ namespace ZenvoNor.ProcessManagement.Packages
             var infoStr = "Working";
             switch (_updateInfo.CurrentTask)
             {
-                case UpdateProgressInfo.TaskType.Starting:
+                case UpdateProgressInfo.TaskType.Initializing:
                     infoStr = "Initializing...";
                     break;
                 case UpdateProgressInfo.TaskType.CheckingLocalFiles:
@@ -223,7 +223,7 @@ namespace ZenvoNor.ProcessManagement.Packages
                 case UpdateProgressInfo.TaskType.CheckingDownloadedFiles:
                     infoStr = $"Checking downloaded files... {_updateInfo.CheckedFiles}/{_updateInfo.TotalFiles}";
                     break;
-                case UpdateProgressInfo.TaskType.Downloading:
+                case UpdateProgressInfo.TaskType.DownloadingUpdate:
                     infoStr = $"Downloading update... {_updateInfo.DownloadedFiles}/{_updateInfo.TotalFilesToDownload}";
                     break;
             }
