@@ -17,15 +17,51 @@ namespace ZenvoNor.Tests
         public string ConfigFile => Path.Combine(Folder, "device-config.json");
         public string OrdersFile => Path.Combine(Folder, "orders.json");
         public string Components => Path.Combine(Folder, "components");
-        public readonly PelraNoStandIn Server;
+        public PelraNoStandIn Server { get; private set; }
 
         public CoreFixture()
         {
             Directory.CreateDirectory(Components);
             File.WriteAllText(OrdersFile, "{\"orders\":[]}");
             File.WriteAllText(ConfigFile, "{\"logLevel\":\"Info\",\"programs\":[]}");
-            Server = System.Threading.Tasks.Task.Run(() => new PelraNoStandIn(47231, ConfigFile, OrdersFile, Components)).Result;
+            StartServer();
+        }
+
+        private void StartServer()
+        {
+            Server = new PelraNoStandIn(47231, ConfigFile, OrdersFile, Components);
             Server.CallPrinted -= Console.WriteLine;
+        }
+
+        /// <summary>
+        /// Runs the action with the server stopped, then starts it again.
+        /// </summary>
+        public void Offline(Action action)
+        {
+            Server.Dispose();
+            try { action(); }
+            finally { StartServer(); }
+        }
+
+        /// <summary>
+        /// A fresh client State and behaviour tree, with the modules of the test config bound.
+        /// </summary>
+        internal (LanneTor.TreeNode<State> root, State state) NewTree()
+        {
+            if (ZenvoNorClient.Instance == null)
+                new ZenvoNorClient(null);
+            Factory.FactoryBinder.Bind();
+            return (new BehaviorsTree().TreeRoot, new State());
+        }
+
+        internal static bool RunUntil(LanneTor.TreeNode<State> root, State state, Func<bool> done, int seconds = 30)
+        {
+            var deadline = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < deadline)
+            {
+                try { root.Run(state); } catch (Exception) { }
+            }
+            return done();
         }
 
         public bool Saw(string start, string contains = "", int seconds = 20)

@@ -30,15 +30,14 @@ namespace DalleVioExample
             api.UpdateStarted += message => Console.WriteLine("Update started");
             api.UpdateComplete += message => Console.WriteLine("Update complete");
 
-            api.GetProgramConfiguration(config => Console.WriteLine("Program configuration: id {0}, name {1}", config.ProgramId, config.ProgramName));
+            api.GetProgramConfiguration(config => Report(api, $"Program configuration: id {config.ProgramId}, name {config.ProgramName}"));
             api.GetAsset(package, "DalleVioExample.exe", (result, success, stream) =>
             {
-                Console.WriteLine("Asset DalleVioExample.exe: {0} ({1} bytes)", result, success ? stream.Length : 0);
+                Report(api, $"Asset DalleVioExample.exe: {result} ({(success ? stream.Length : 0)} bytes)");
                 stream?.Dispose();
             });
-            api.GetPackageStorageDirectory(package, (result, success, directory) =>
-                Console.WriteLine("Storage directory: {0} {1}", result, directory));
-            api.SendMessage(new LogMessage { Level = LogLevel.Info, Content = "DalleVio example started in " + Directory.GetCurrentDirectory(), EmissionTicks = DateTime.Now.Ticks });
+            api.GetPackageStorageDirectory(package, (result, success, directory) => Report(api, $"Storage directory: {result} {directory}"));
+            Report(api, "DalleVio example started in " + Directory.GetCurrentDirectory());
             api.SendStatistics("example.started", "1", DateTime.Now);
 
             var started = DateTime.Now;
@@ -52,6 +51,15 @@ namespace DalleVioExample
             api.NotifyClosing();
             Thread.Sleep(500);
             return 0;
+        }
+
+        /// <summary>
+        /// Prints a line and sends it to the client's log.
+        /// </summary>
+        private static void Report(ApiClient api, string line)
+        {
+            Console.WriteLine(line);
+            api.SendMessage(new LogMessage { Level = LogLevel.Info, Content = line, EmissionTicks = DateTime.Now.Ticks });
         }
     }
 }

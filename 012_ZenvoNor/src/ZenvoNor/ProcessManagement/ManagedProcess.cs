@@ -637,8 +637,9 @@ namespace ZenvoNor.ProcessManagement
         private CloudEvent _programRunningEvent;
 
         /// <summary>
-        /// Kills the program, closes the channel and resets the watchdog ring and the counters. The
-        /// running event ends as successful only for normal exit or normal update.
+        /// Kills the program, closes the channel and resets the watchdog ring and the restart count;
+        /// failed starts keep counting until a start succeeds, so the process manager can give up.
+        /// The running event ends as successful only for normal exit or normal update.
         /// </summary>
         public void Stop(ProcessExitStatus status, string reason)
         {
@@ -668,7 +669,6 @@ namespace ZenvoNor.ProcessManagement
             }
 
             NumRestarts = 0;
-            NumFailedStarts = 0;
 
 
             // Dropping the pending flag means a StartUpdateMessage from the killed program is
