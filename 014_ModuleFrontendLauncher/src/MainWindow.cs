@@ -26,7 +26,7 @@ namespace Module.Frontend.Launcher
         public event Action RequestDeviceShutdown;
         public event Action RequestDeviceGroupShutdown;
 
-        private RalneRiaResetEvent _readyEvent;
+        private AtrManualResetEvent _readyEvent;
         private float _uiRenderFactor = 1.0f;
         private int _screenWidth;
         private int _screenHeight;
@@ -70,7 +70,7 @@ namespace Module.Frontend.Launcher
         private readonly List<ProgramPanel> _programPanels = new List<ProgramPanel>();
         private bool _showAdvancedInfo = true;
 
-        public MainWindow(RalneRiaResetEvent readyEvent)
+        public MainWindow(AtrManualResetEvent readyEvent)
         {
             TexturePool.Init();
 
@@ -794,8 +794,8 @@ namespace Module.Frontend.Launcher
                     {
                         // A tile starts its program only when it is idle and not updating. Every
                         // other state ignores the click.
-                        if (programPanel.RunningStatus == ProgramRunningStatus.NotLaunched &&
-                            programPanel.UpdateStatus == ProgramUpdateStatus.NoUpdate)
+                        if (programPanel.RunningStatus == ProgramRunningStatus.NotRunning &&
+                            programPanel.UpdateStatus == ProgramUpdateStatus.Idle)
                         {
                             StartProgram(programPanel.ProgramId);
                         }
@@ -942,7 +942,7 @@ namespace Module.Frontend.Launcher
         private void StartProgram(int programId)
         {
             // Immediately show starting, avoid multiple clicks
-            OnProgramRunningStatusChanged(programId, ProgramRunningStatus.Starting);
+            OnProgramRunningStatusChanged(programId, ProgramRunningStatus.ProgramRunning);
             // Throws if no one has subscribed to RequestProgramStart.
             RequestProgramStart.Invoke(programId);
         }

@@ -43,7 +43,7 @@ namespace Module.Frontend.Launcher
         public ProgramPanel(ProgramInfo programInfo)
         {
             ProgramId = programInfo.Id;
-            RunningStatus = ProgramRunningStatus.Idle;
+            RunningStatus = ProgramRunningStatus.NotRunning;
             InitInterface();
             // The interface must exist before UpdateProgramInfo, which writes into its text
             // blocks.
@@ -187,20 +187,21 @@ namespace Module.Frontend.Launcher
         }
 
         /// <summary>
-        /// Idle only hides the bar; the last text stays until the next Launching or Running status.
+        /// NotRunning only hides the bar; the last text stays until the next launching or running status.
         /// </summary>
         public void SetRunningStatus(ProgramRunningStatus status)
         {
             RunningStatus = status;
             switch (status)
             {
-                case ProgramRunningStatus.Idle:
+                case ProgramRunningStatus.NotRunning:
                     _runningPanel.Visibility = Visibility.Hidden;
                     break;
-                case ProgramRunningStatus.Launching:
+                case ProgramRunningStatus.ProgramRunning:
                     _runningText.Text = "Launching ...";
                     _runningPanel.Visibility = Visibility.Visible;
                     break;
+                case ProgramRunningStatus.ThirdPartyProgramRunning:
                 case ProgramRunningStatus.Running:
                     _runningText.Text = "Running ...";
                     _runningPanel.Visibility = Visibility.Visible;
@@ -223,33 +224,27 @@ namespace Module.Frontend.Launcher
         }
 
         /// <summary>
-        /// progressInfo is shown only for Downloading; other states set fixed text or clear it.
+        /// progressInfo is shown only for Updating; other states set fixed text or clear it.
         /// </summary>
         public void SetUpdateStatus(ProgramUpdateStatus status, string progressInfo = "")
         {
             UpdateStatus = status;
             switch (status)
             {
-                case ProgramUpdateStatus.HasUpdates:
-                    UpdateStatus = status;
-                    // HasUpdates and NoUpdates both hide the cover, so only Downloading, Waiting
-                    // and CorruptedPackage are visible.
+                // Idle hides the cover, so only Updating, Pending and Failure are visible.
+                case ProgramUpdateStatus.Idle:
                     _downloadPanel.Visibility = Visibility.Hidden;
                     _downloadText.Text = "";
                     break;
-                case ProgramUpdateStatus.NoUpdates:
-                    _downloadPanel.Visibility = Visibility.Hidden;
-                    _downloadText.Text = "";
-                    break;
-                case ProgramUpdateStatus.Downloading:
+                case ProgramUpdateStatus.Updating:
                     _downloadPanel.Visibility = Visibility.Visible;
                     _downloadText.Text = progressInfo;
                     break;
-                case ProgramUpdateStatus.Waiting:
+                case ProgramUpdateStatus.Pending:
                     _downloadPanel.Visibility = Visibility.Visible;
                     _downloadText.Text = "Waiting ...";
                     break;
-                case ProgramUpdateStatus.CorruptedPackage:
+                case ProgramUpdateStatus.Failure:
                     _downloadPanel.Visibility = Visibility.Visible;
                     _downloadText.Text = "Error, corrupted packages";
                     break;
@@ -268,8 +263,8 @@ namespace Module.Frontend.Launcher
         }
 
         /// <summary>
-        /// A null LicenceInfo, Missing and unknown values all show the same missing text.
-        /// NotApplicable shows an empty line.
+        /// A null LicenceInfo, Undefined and unknown values all show the same missing text.
+        /// NoLicencePool shows an empty line.
         /// </summary>
         private void UpdateLicenceInfoText(LicenceInfo licenceInfo)
         {
@@ -282,26 +277,26 @@ namespace Module.Frontend.Launcher
             {
                 switch (licenceInfo.LicenceStatus)
                 {
-                    case LicenceStatusEnum.Valid:
+                    case LicenceStatusEnum.Ok:
                         // The date is day-month-year with dashes, such as 05-03-2025.
                         licenceStatusString += string.Format("Licence valid until {0:dd-MM-yyyy}", licenceInfo.ConvertedExpirationDateTime);
                         break;
                     case LicenceStatusEnum.Temporary:
                         licenceStatusString += "Temporary Licence";
                         break;
-                    case LicenceStatusEnum.Expired:
+                    case LicenceStatusEnum.LicenceExpired:
                         licenceStatusString += "Licence Expired";
                         break;
-                    case LicenceStatusEnum.Revoked:
+                    case LicenceStatusEnum.LicenceRevoked:
                         licenceStatusString += "Licence Revoked";
                         break;
                     case LicenceStatusEnum.NoLicence:
                         licenceStatusString += "No Licence";
                         break;
-                    case LicenceStatusEnum.NotApplicable:
+                    case LicenceStatusEnum.NoLicencePool:
                         licenceStatusString = "";
                         break;
-                    case LicenceStatusEnum.Missing:
+                    case LicenceStatusEnum.Undefined:
                         licenceStatusString = MissingLicenceInfoText;
                         break;
                     default:

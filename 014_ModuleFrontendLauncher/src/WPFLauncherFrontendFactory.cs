@@ -73,7 +73,7 @@ namespace Module.Frontend.Launcher
                 return;
             }
 
-            _mainWindow.MessageLogged(msg);
+            _mainWindow.Log(msg.EmissionDatetime, msg.Content, msg.LogLevel);
         }
 
         public override void OnNumProcessRunningChanged(int numRunningProcesses)

@@ -319,7 +319,7 @@ namespace Module.Frontend.Splashscreen {
         internal void MessageLoggedCallback(CloudLogMessage msg) {
             // Log messages can arrive while or after the form closes; disposed controls are
             // skipped.
-            if(IsDisposed || _webView.IsDisposed) { return; }
+            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     // Invoke blocks the logging thread until the line is drawn.
@@ -362,7 +362,7 @@ namespace Module.Frontend.Splashscreen {
         }
 
         internal void EventStartedCallback(CloudEvent evt) {
-            if(IsDisposed || _webView.IsDisposed) { return; }
+            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     Invoke(new Action<CloudEvent>(EventStartedCallback), evt);
@@ -382,7 +382,7 @@ namespace Module.Frontend.Splashscreen {
         }
 
         internal void EventEndedCallback(CloudEvent evt) {
-            if(IsDisposed || _webView.IsDisposed) { return; }
+            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     Invoke(new Action<CloudEvent>(EventEndedCallback), evt);

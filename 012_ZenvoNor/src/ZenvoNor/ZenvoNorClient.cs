@@ -63,7 +63,9 @@ namespace ZenvoNor
 
             frontend.SetVersionNumber(typeof(ZenvoNorClient).Assembly.GetName().Version.ToString());
             frontend.SetHardwareId(HardwareId);
-            frontend.Exit += Stop;
+            bool frontendEnded = false;
+            Action frontendExit = () => { frontendEnded = true; Stop(); };
+            frontend.Exit += frontendExit;
             frontend.ProgramStartRequested += StartProgram;
             frontend.ClientRestartRequested += _state.ClientRestartRequired.Raise;
             frontend.DeviceShutdownRequested += _state.DeviceShutdownRequired.Raise;
@@ -87,8 +89,10 @@ namespace ZenvoNor
             _state.ProcessManager.Stop();
             _state.ServerApiManager?.Stop();
             _state.HttpRequestGeneralCancelToken.Cancel();
-            frontend.Exit -= Stop;
-            frontend.Close();
+            frontend.Exit -= frontendExit;
+            // A frontend that ended by itself (its window closed) is not closed again.
+            if (!frontendEnded)
+                frontend.Close();
             Logger.MessageLogged -= logged;
             Logger.EventStarted -= eventStarted + eventChanged;
             Logger.EventEnded -= eventEnded + eventChanged;
