@@ -49,7 +49,7 @@ namespace ZenvoNor
 
         private bool Stopping => _cancelToken.IsCancellationRequested || _stop.IsCancellationRequested;
 
-        private static HttpClientConfiguration ApiConfig => Locales.Instance.CloudApi.GetApiHttpConfig();
+        private readonly HttpClientConfiguration _apiConfig = Locales.Instance.CloudApi.GetApiHttpConfig();
 
         public void Start()
         {
@@ -124,7 +124,7 @@ namespace ZenvoNor
 
         private ApiAnswer<TResult> Send<TResult>(RequestBase<TResult> request) where TResult : ResultBase
         {
-            var answer = request.Send(ApiConfig, _cancelToken).Result;
+            var answer = request.Send(_apiConfig, _cancelToken).Result;
             OnServerRequestPerformed(answer);
             if (!answer.Success)
                 Logger.LogLocalOnly(LogLevel.Warning, "Server API manager: {0} failed: {1} {2}", request.GetType().Name, answer.FailureReason, answer.Message);
@@ -218,7 +218,7 @@ namespace ZenvoNor
             if (entries.Length == 0)
                 return;
             // Chunks that fail are stored locally by BatchUpload and come back with the next take.
-            new BatchUpload(entries, StatisticsChunkSize, ZenvoNorClient.HardwareId, ApiConfig, _cancelToken)
+            new BatchUpload(entries, StatisticsChunkSize, ZenvoNorClient.HardwareId, _apiConfig, _cancelToken)
                 .SendAsync(OnServerRequestPerformed, () => { });
         }
 
