@@ -15,4 +15,8 @@ trap 'kill $server 2>/dev/null' EXIT
 export PATH="$PWD/stubs:$PATH" SHUTDOWN_RECORD="$PWD/artifacts/run/shutdown.record"
 export LD_LIBRARY_PATH="$out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 cd artifacts/run
-${XVFB_RUN-xvfb-run -a -s "-screen 0 1280x800x24"} mono "$out/ZenvoNor.Win32.Splashscreen.exe" "$@"
+status=0
+${XVFB_RUN-xvfb-run -a -s "-screen 0 1280x800x24"} mono "$out/ZenvoNor.Win32.Splashscreen.exe" "$@" || status=$?
+# A client restart is a new process: the stand-in stays up while one runs.
+while pgrep -f ZenvoNor.Win32.Splashscreen.exe >/dev/null; do sleep 1; done
+exit $status

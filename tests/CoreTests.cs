@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Factory;
+using Factory.Base;
 using PelraNo;
 using Utils;
 using Utils.Logging;
@@ -79,7 +82,61 @@ namespace ZenvoNor.Tests
                 client.Stop();
                 Assert.True(run.Join(TimeSpan.FromSeconds(30)));
             }
-            Assert.True(_core.Saw("endEvent"));
+            // The stop ends the program it stopped, and the client's own running event, as successes.
+            Assert.EndsWith("\"result\":true}", EndOf("programRunning"));
+            Assert.EndsWith("\"result\":true}", EndOf("clientRunning"));
+        }
+
+        /// <summary>
+        /// What the server got as the end of the last event begun with this type.
+        /// </summary>
+        private string EndOf(string type)
+        {
+            Assert.True(_core.Saw("beginEvent", type));
+            string id;
+            lock (_core.Server.Calls)
+                id = _core.Server.Calls.Last(c => c.StartsWith("beginEvent") && c.Contains(type)).Split(' ').Last();
+            Assert.True(_core.Saw("endEvent", $"\"deviceEventId\":{id},"));
+            lock (_core.Server.Calls)
+                return _core.Server.Calls.Last(c => c.StartsWith("endEvent") && c.Contains($"\"deviceEventId\":{id},"));
+        }
+
+        /// <summary>
+        /// A UI thread's context while its thread waits in the handler: what is posted to it never runs.
+        /// </summary>
+        private class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) {}
+        }
+
+        [Fact]
+        public void ProgramStartAskedByTheFrontendIsMadeOnTheClientThread()
+        {
+            var dir = Path.Combine(_core.Folder, "on-request");
+            OsModuleTests.MakeScript(dir, "wait.sh", "sleep 30");
+            File.WriteAllText(_core.ConfigFile, @"{""logLevel"":""Info"",""programs"":[{""id"":5,""autostart"":false,""name"":""on request"",
+                ""executionTarget"":""wait.sh"",""workingDirectory"":""" + dir + @""",""arguments"":"""",
+                ""licenceInfo"":{""licencePoolId"":8,""licenceStatus"":""Ok""},""components"":[]}]}");
+            var client = new ZenvoNorClient(null);
+            var run = new Thread(client.Run) { IsBackground = true };
+            run.Start();
+            try
+            {
+                Assert.True(_core.Saw("logMessage", "Checking existing application: on request"));
+                var requestStart = typeof(FrontendFactory).GetMethod("RequestProgramStart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                // Asked from a UI thread, the licence download would wait for that thread for ever.
+                Assert.True(Task.Run(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+                    requestStart.Invoke(FactoryBinder.Frontend, new object[] { 5 });
+                }).Wait(TimeSpan.FromSeconds(10)));
+                Assert.True(_core.Saw("beginEvent", "\"programId\":5,\"type\":\"programRunning\""));
+            }
+            finally
+            {
+                client.Stop();
+                Assert.True(run.Join(TimeSpan.FromSeconds(30)));
+            }
         }
 
         [Fact]
@@ -183,6 +240,9 @@ namespace ZenvoNor.Tests
         public void ProgramThatDiesIsRestartedAndOneThatCannotStartIsGivenUp()
         {
             _core.NewTree();
+            var ends = new List<CloudEvent>();
+            Action<CloudEvent> ended = e => { lock (ends) ends.Add(e); };
+            Logger.EventEnded += ended;
             var dir = Path.Combine(_core.Folder, "dying");
             OsModuleTests.MakeScript(dir, "die.sh", "echo started >> starts.txt");
             var manager = new ProcessManager(() => { });
@@ -197,6 +257,10 @@ namespace ZenvoNor.Tests
             Assert.True(manager.IsManagingByBlsProgramId(21));
             Assert.False(manager.IsManagingByBlsProgramId(22));
             manager.Stop();
+            Logger.EventEnded -= ended;
+            // Each death ends the running event as a failure; the stop by the client as a success.
+            Assert.Contains(ends, e => e.ProgramId == 21 && e.Success == false);
+            Assert.True(ends.Last(e => e.ProgramId == 21).Success);
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace ZenvoNor.Tests
         public LanvarixTests()
         {
             Directory.CreateDirectory(Folder);
-            File.WriteAllText(ServerConfig, $"{{\"Port\":{_port},\"ListenAddress\":\"127.0.0.1\",\"WakeAddress\":\"127.0.0.1\",\"WakePort\":{_wakePort},\"Devices\":[{{\"Name\":\"kiosk\",\"MAC\":\"01-23-45-67-89-AB\"}}]}}");
+            File.WriteAllText(ServerConfig, $"{{\"Port\":{_port},\"WakeAddress\":\"127.0.0.1\",\"WakePort\":{_wakePort},\"Devices\":[{{\"Name\":\"kiosk\",\"MAC\":\"01-23-45-67-89-AB\"}}]}}");
             File.WriteAllText(ClientConfig, $"{{\"ServerIP\":\"127.0.0.1\",\"ServerPort\":{_port}}}");
         }
 

@@ -28,7 +28,7 @@ namespace Lanvarix.WakeAndShutdown {
                 Devices.Add(device);
             }
 
-            _listener = new TcpListener(IPAddress.Parse(_config.ListenAddress), _config.Port);
+            _listener = new TcpListener(IPAddress.Any, _config.Port);
         }
 
         public Task Start() {

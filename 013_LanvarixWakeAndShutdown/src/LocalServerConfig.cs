@@ -11,9 +11,8 @@ namespace Lanvarix.WakeAndShutdown {
 
         public int Port = 6001;
         /// <summary>
-        /// Address the server listens on, and where wake packets go (the LAN broadcast unless set).
+        /// Where wake packets go (the LAN broadcast unless set).
         /// </summary>
-        public string ListenAddress = "0.0.0.0";
         public string WakeAddress = "255.255.255.255";
         public int WakePort = 9;
         public List<DeviceConfig> Devices = new List<DeviceConfig>();

@@ -319,7 +319,7 @@ namespace Module.Frontend.Splashscreen {
         internal void MessageLoggedCallback(CloudLogMessage msg) {
             // Log messages can arrive while or after the form closes; disposed controls are
             // skipped.
-            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
+            if(IsDisposed || _webView.IsDisposed) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     // Invoke blocks the logging thread until the line is drawn.
@@ -332,6 +332,8 @@ namespace Module.Frontend.Splashscreen {
                 }
                 return;
             }
+            // Read on the UI thread only; a browser engine may give no document (Mono has none).
+            if(_webView.Document == null) { return; }
 
             BeforeTextAppend();
             AppendTime(msg.EmissionDatetime);
@@ -362,7 +364,7 @@ namespace Module.Frontend.Splashscreen {
         }
 
         internal void EventStartedCallback(CloudEvent evt) {
-            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
+            if(IsDisposed || _webView.IsDisposed) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     Invoke(new Action<CloudEvent>(EventStartedCallback), evt);
@@ -372,6 +374,7 @@ namespace Module.Frontend.Splashscreen {
                 }
                 return;
             }
+            if(_webView.Document == null) { return; }
 
             BeforeTextAppend();
             AppendTime(evt.BeginDatetime);
@@ -382,7 +385,7 @@ namespace Module.Frontend.Splashscreen {
         }
 
         internal void EventEndedCallback(CloudEvent evt) {
-            if(IsDisposed || _webView.IsDisposed || _webView.Document == null) { return; }
+            if(IsDisposed || _webView.IsDisposed) { return; }
             if(InvokeRequired || _webView.InvokeRequired) {
                 try {
                     Invoke(new Action<CloudEvent>(EventEndedCallback), evt);
@@ -392,6 +395,7 @@ namespace Module.Frontend.Splashscreen {
                 }
                 return;
             }
+            if(_webView.Document == null) { return; }
 
             BeforeTextAppend();
             AppendTime(evt.BeginDatetime);

@@ -21,9 +21,9 @@ namespace LanvarixExample
             string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Lanvarix";
             Directory.CreateDirectory(folder);
             File.WriteAllText(folder + "/wasmServerConfig.json",
-                $"{{\"Port\":{port},\"ListenAddress\":\"127.0.0.1\",\"WakeAddress\":\"127.0.0.1\",\"WakePort\":{wakePort},\"Devices\":[]}}");
+                $"{{\"Port\":{port},\"WakeAddress\":\"127.0.0.1\",\"WakePort\":{wakePort},\"Devices\":[]}}");
             File.WriteAllText(folder + "/wasmClientConfig.json", $"{{\"ServerIP\":\"127.0.0.1\",\"ServerPort\":{port}}}");
-            Console.WriteLine($"Configs written in {folder}: server on 127.0.0.1:{port}, wake packets to 127.0.0.1:{wakePort}");
+            Console.WriteLine($"Configs written in {folder}: server on port {port}, wake packets to 127.0.0.1:{wakePort}");
 
             var server = new LocalServer();
             var alive = new ManualResetEventSlim();

@@ -29,6 +29,8 @@ namespace Utils
                     Logger.Log(LogLevel.Error, ex);
                 }
             }) { Name = name, IsBackground = true };
+            // The frontends create their windows on one: WPF windows and ActiveX controls need STA.
+            _thread.SetApartmentState(ApartmentState.STA);
         }
 
         public bool IsAlive => _thread.IsAlive;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using Factory;
 using LanneTor;
@@ -37,6 +38,11 @@ namespace ZenvoNor
 
         private readonly State _state = new State();
 
+        /// <summary>
+        /// Program starts asked for by the frontend (on its UI thread), started from the run loop.
+        /// </summary>
+        private readonly ConcurrentQueue<int> _requestedProgramStarts = new ConcurrentQueue<int>();
+
         public ZenvoNorClient(ConfigData config)
         {
             Config = config ?? new ConfigData();
@@ -66,7 +72,7 @@ namespace ZenvoNor
             bool frontendEnded = false;
             Action frontendExit = () => { frontendEnded = true; Stop(); };
             frontend.Exit += frontendExit;
-            frontend.ProgramStartRequested += StartProgram;
+            frontend.ProgramStartRequested += _requestedProgramStarts.Enqueue;
             frontend.ClientRestartRequested += _state.ClientRestartRequired.Raise;
             frontend.DeviceShutdownRequested += _state.DeviceShutdownRequired.Raise;
             frontend.DeviceGroupShutdownRequested += _state.DeviceGroupShutdown.Raise;
@@ -77,6 +83,8 @@ namespace ZenvoNor
             {
                 try
                 {
+                    while (_requestedProgramStarts.TryDequeue(out var programId))
+                        StartProgram(programId);
                     root.Run(_state);
                 }
                 catch (Exception ex)
@@ -87,6 +95,8 @@ namespace ZenvoNor
 
             Logger.Log(LogLevel.Info, "ZenvoNor client stopping...");
             _state.ProcessManager.Stop();
+            if (_state.ClientStartingEvent != null)
+                Logger.EndEvent(_state.ClientStartingEvent, true);
             _state.ServerApiManager?.Stop();
             _state.HttpRequestGeneralCancelToken.Cancel();
             frontend.Exit -= frontendExit;

@@ -43,11 +43,12 @@ namespace Factory.Base
         public void Init() => InitInternal();
 
         /// <summary>
-        /// Starts the entry exe again with the same arguments; the caller then ends this one.
+        /// Starts the entry exe again with the same arguments; the caller then ends this one. The exe
+        /// is started from where it was installed (CodeBase), not from its shadow copy (Location).
         /// </summary>
         public void ClientRestart()
         {
-            var exe = Assembly.GetEntryAssembly().Location;
+            var exe = new Uri(Assembly.GetEntryAssembly().CodeBase).LocalPath;
             var args = Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"");
             var newProcess = System.Diagnostics.Process.Start(new ProcessStartInfo(exe, string.Join(" ", args)) { UseShellExecute = false });
             ClientRestartInternal(newProcess);

@@ -11,10 +11,9 @@ namespace Utils.Logging
     public enum ProcessExitStatus : long
     {
         Failed = 0,
-        Normal = 1,
-        NormalExit = 2,
-        NormalUpdate = 3,
-        Unhandled = 4,
+        NormalExit = 1,
+        NormalUpdate = 2,
+        Unhandled = 3,
     }
 
     public enum LogLevel

@@ -90,7 +90,7 @@ namespace ZenvoNor.ProcessManagement
                     // The entry is removed before it is stopped, so a failing stop still leaves it
                     // unmanaged; Dispose runs even when the stop threw.
                     _managedProcesses.Remove(p);
-                    TryStopProcess(p, ProcessExitStatus.Normal, reason);
+                    TryStopProcess(p, ProcessExitStatus.NormalExit, reason);
                     p.Dispose();
                 }
             }
@@ -106,7 +106,7 @@ namespace ZenvoNor.ProcessManagement
                 var p2b = _managedProcesses.FirstOrDefault(x => x.BlsProgramId == id);
                 if (p2b == null) { return; }
                 _managedProcesses.Remove(p2b);
-                TryStopProcess(p2b, ProcessExitStatus.Normal, reason);
+                TryStopProcess(p2b, ProcessExitStatus.NormalExit, reason);
                 p2b.Dispose();                
             }
 
@@ -180,7 +180,7 @@ namespace ZenvoNor.ProcessManagement
                 }
                 foreach (var p in _managedProcesses)
                 {
-                    TryStopProcess(p, ProcessExitStatus.Normal, "Stopping all running processes");
+                    TryStopProcess(p, ProcessExitStatus.NormalExit, "Stopping all running processes");
                     p.Dispose();
                 }
                 _managedProcesses.Clear();
@@ -246,7 +246,7 @@ namespace ZenvoNor.ProcessManagement
                         lock (_managedProcessesSync)
                         {
                             var status = managed_process.ExitStatus;
-                            var normally = status == ProcessExitStatus.Normal ? "normally" : "";
+                            var normally = status == ProcessExitStatus.NormalExit ? "normally" : "";
                             TryStopProcess(managed_process, status, $"Process has stopped {normally}(Autorestart disabled)");
 
                             _managedProcesses.Remove(managed_process);

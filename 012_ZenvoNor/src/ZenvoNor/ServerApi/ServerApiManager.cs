@@ -89,8 +89,15 @@ namespace ZenvoNor
         /// </summary>
         public void OnServerRequestPerformed<T>(ApiAnswer<T> answer)
         {
-            FactoryBinder.Frontend.OnServerConnectionStatusChanged(answer.Success,
-                answer.Success ? "Connected" : $"{answer.FailureReason}: {answer.Message}");
+            try
+            {
+                FactoryBinder.Frontend.OnServerConnectionStatusChanged(answer.Success,
+                    answer.Success ? "Connected" : $"{answer.FailureReason}: {answer.Message}");
+            }
+            catch (InvalidOperationException)
+            {
+                // A frontend whose window has closed (Esc) while the client stops: the last sends go on.
+            }
         }
 
         private void Loop()
@@ -166,7 +173,8 @@ namespace ZenvoNor
 
         private void SendEvents()
         {
-            while (!Stopping)
+            // Not ended by Stop: the last send on the way out carries the ends that the stop queued.
+            while (!_cancelToken.IsCancellationRequested)
             {
                 CloudEvent cloudEvent;
                 lock (_events)
