@@ -220,9 +220,7 @@ namespace ZenvoNor.Tests
                 Statistics.Instance.AddEntry(new CloudStatisticsMessage("visits", "12", "2024-01-01 10:00:00", 5));
 
                 Assert.True(_core.Saw("logMessage", "\"content\":\"to the server\""));
-                Assert.True(_core.Saw("beginEvent", "clientUpdating"));
-                var id = _core.Server.Calls.Last(c => c.StartsWith("beginEvent")).Split(' ').Last();
-                Assert.True(_core.Saw("endEvent", $"\"deviceEventId\":{id}"));
+                EndOf("clientUpdating");
                 Assert.True(_core.Saw("updateOrderStatus", "\"orderId\":41,\"success\":true"));
                 Assert.True(_core.Saw("updateOrderStatus", "\"orderId\":42,\"success\":false"));
                 Assert.True(state.DeviceRebootRequired.TestAndReset());
