@@ -37,7 +37,14 @@ namespace ProcessUtils
                 return;
             }
 
-            this.Process.Kill();
+            try
+            {
+                this.Process.Kill();
+            }
+            catch (System.Exception) when (this.Process.HasExited)
+            {
+                // It exited between the check above and the kill.
+            }
         }
 
         public bool IsRunning => this.Process != null && this.StartedSuccessfully && !this.Process.HasExited;
