@@ -297,4 +297,36 @@ namespace ZenvoNor.Tests
             }
         }
     }
+
+    public class PackageTests
+    {
+        private class FailsOncePackage : Package
+        {
+            public int Updates;
+            public override string GetAssetFullPath(string assetName) => null;
+            public override string GetStorageDirectory() => null;
+            public override string Name => "fails once";
+            protected override bool UpdateInternal(bool fastCheck)
+            {
+                if (++Updates == 1) throw new IOException("disk full");
+                return true;
+            }
+            public override UpdateStatus GetUpdateStatus() => UpdateStatus.UpdateAvailable;
+            public override IntegrityStatus GetIntegrityStatus(bool fastCheck = false) => IntegrityStatus.Unknown;
+            public override bool SupportsLiveUpdates => true;
+            protected override string GetUpdateProgressionStatus() => "";
+            protected override string GetCurrentFilename() => "";
+            public override void Dispose() { }
+        }
+
+        [Fact]
+        public void AnUpdateThatThrowsLeavesThePackageFreeToUpdateAgain()
+        {
+            var package = new FailsOncePackage();
+            Assert.Throws<IOException>(() => package.Update((status, file) => { }, false));
+            Assert.False(package.IsUpdating);
+            Assert.True(package.Update((status, file) => { }, false));
+            Assert.Equal(2, package.Updates);
+        }
+    }
 }

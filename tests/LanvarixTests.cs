@@ -69,6 +69,24 @@ namespace ZenvoNor.Tests
         }
 
         [Fact]
+        public void ClientWaitsQuietlyForAServerThatWentAwayAndGetsOrdersOnceItIsBack()
+        {
+            var received = new ManualResetEventSlim();
+            StartBoth(c => c.ShutdownCommandReceived += received.Set);
+            _server.Close();
+            // The closed connection is not read again and again at full speed meanwhile.
+            var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(2000);
+            Assert.InRange((System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalMilliseconds, 0, 1000);
+
+            _server = new LocalServer();
+            _server.Start();
+            Assert.True(WaitFor(() => _server.Devices.Exists(d => d.Name == Environment.MachineName && d.IsAlive)));
+            _server.ShutdownAllDevices();
+            Assert.True(received.Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
         public void AliveBeatsTurnADeviceAliveAndTheirAbsenceTurnsItBack()
         {
             int changes = 0;

@@ -52,6 +52,19 @@ namespace ZenvoNor.Tests
             Assert.Equal(ApiClient.ProtocolVersion, ((HandshakeMessage)RoundTrip(new HandshakeMessage())).Version);
             Assert.IsType<WatchdogMessage>(RoundTrip(new WatchdogMessage()));
         }
+
+        public class Group { public Item[] Items; }
+        public class Item { public string[] Names; }
+
+        [Fact]
+        public void ArraysInsideArrayElementsSurviveARoundTrip()
+        {
+            var serializer = new BinarySerializer(new[] { typeof(Group) });
+            var buffer = new FlatBuffer(64);
+            serializer.Serialize(buffer, new Group { Items = new[] { new Item { Names = new[] { "a" } }, new Item { Names = new[] { "b", "c" } } } });
+            var copy = serializer.Deserialize<Group>(buffer.GetData().ToArray());
+            Assert.Equal(new[] { "a", "b", "c" }, copy.Items.SelectMany(i => i.Names));
+        }
     }
 
     public class ComLayerTests
@@ -156,8 +169,18 @@ namespace ZenvoNor.Tests
         public void TimeoutDecoratorCutsOffASlowChild()
         {
             var ctx = new Ctx();
-            using (var timeout = new TimeoutDecorator<Ctx>("slow", TimeSpan.FromMilliseconds(100), new WaitNode<Ctx>(TimeSpan.FromSeconds(2))))
+            using (var timeout = new TimeoutDecorator<Ctx>("slow once", TimeSpan.FromMilliseconds(100), new ActionNode<Ctx>("child", c =>
+            {
+                if (c.Failures++ == 0) Thread.Sleep(2000);
+                c.Trace.Add("done");
+            })))
+            {
                 Assert.Throws<TimeoutException>(() => timeout.Run(ctx));
+                // The abort of the run that timed out does not fail the next one, a tick later.
+                Thread.Sleep(500);
+                timeout.Run(ctx);
+                Assert.Equal(new[] { "done" }, ctx.Trace);
+            }
         }
     }
 
@@ -179,6 +202,16 @@ namespace ZenvoNor.Tests
             }
         }
 
+        public class FormRequest : RequestBase<EchoResult>
+        {
+            public double Ratio = 0.5;
+
+            public override Task<ApiAnswer<EchoResult>> Send(HttpClientConfiguration config, CancellationToken cancelToken)
+            {
+                return Run(config, HttpMethod.Post, HttpRequestFactory.ContentType.UrlEncoded, "form", cancelToken);
+            }
+        }
+
         [Fact]
         public void RequestReadsSuccessAndFailureAnswers()
         {
@@ -188,7 +221,7 @@ namespace ZenvoNor.Tests
             listener.Start();
             var serve = Task.Run(() =>
             {
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < 4; i++)
                 {
                     var context = listener.GetContext();
                     string body = new StreamReader(context.Request.InputStream).ReadToEnd();
@@ -197,6 +230,9 @@ namespace ZenvoNor.Tests
                     {
                         case "/echo":
                             reply = "{\"success\":true,\"message\":\"ok\",\"data\":{\"echo\":" + Newtonsoft.Json.Linq.JObject.Parse(body)["name"].ToString(Newtonsoft.Json.Formatting.None) + "}}";
+                            break;
+                        case "/form":
+                            reply = "{\"success\":true,\"data\":{\"echo\":\"" + body + "\"}}";
                             break;
                         case "/broken":
                             reply = "not json";
@@ -218,6 +254,18 @@ namespace ZenvoNor.Tests
                 var ok = new EchoRequest { Name = "zen" }.Send(config, CancellationToken.None).Result;
                 Assert.True(ok.Success, ok.Message);
                 Assert.Equal("zen", ok.Data.Echo);
+
+                // Form fields read the same whatever the machine's culture.
+                var culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+                try
+                {
+                    Assert.Equal("ratio=0.5", new FormRequest().Send(config, CancellationToken.None).Result.Data.Echo);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
 
                 var failed = new EchoRequest { Endpoint = "fail" }.Send(config, CancellationToken.None).Result;
                 Assert.False(failed.Success);
@@ -270,6 +318,35 @@ namespace ZenvoNor.Tests
                 Assert.Single(seen, m => m.Content.Contains("anti-spam protection"));
                 Assert.Single(seen, m => m.Content == "different " + marker);
                 Assert.Equal(12, seen.Count(m => m.Content == "debug " + marker));
+            }
+            finally
+            {
+                Logger.MessageLogged -= handler;
+            }
+        }
+
+        [Fact]
+        public void AntiBurstProtectionBlocksARapidStreamUntilItCalmsDown()
+        {
+            var seen = new List<CloudLogMessage>();
+            Action<CloudLogMessage> handler = seen.Add;
+            Logger.MessageLogged += handler;
+            try
+            {
+                string marker = Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
+                for (int i = 0; i < 120; i++)
+                    Logger.Log(LogLevel.Info, "burst " + marker + new string('x', i));
+                Assert.Single(seen, m => m.Content.Contains("anti-burst protection"));
+                Assert.DoesNotContain(seen, m => m.Content == "burst " + marker + new string('x', 119));
+
+                // Messages that come long after the last accepted one bring the rate down; the
+                // protection ends 10 s after the last message of the burst.
+                Thread.Sleep(2100);
+                for (int i = 0; i < 200; i++)
+                    Logger.Log(LogLevel.Info, "calm " + marker + new string('x', i));
+                Thread.Sleep(10100);
+                Logger.Log(LogLevel.Info, "after " + marker);
+                Assert.Contains(seen, m => m.Content == "after " + marker);
             }
             finally
             {

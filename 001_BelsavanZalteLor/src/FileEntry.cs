@@ -54,9 +54,9 @@ namespace Belsavan.ZalteLor
             Size = size;
 
             // compute the cache path from the file's hash
-            string storageFilename = hash[0].ToString("x8") + hash[1].ToString("x8") + ".dat";
-            // Hash {0xAB, 0xCD} gives "000000ab000000cd.dat"; "x8" pads each half to at least 8
-            // hex digits.
+            string storageFilename = hash[0].ToString("x16") + hash[1].ToString("x16") + ".dat";
+            // "x16" pads each half to its full 16 hex digits, so two hashes never join to the
+            // same name.
             _storageFullPath = Path.Combine(client.LocalFileStorage.FullName, storageFilename);
         }
 

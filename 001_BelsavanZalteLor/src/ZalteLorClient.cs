@@ -167,14 +167,18 @@ namespace Belsavan.ZalteLor
             return Interlocked.Read(ref errors) == 0;
         }
 
+        // The internal state lock keeps a state check from replacing the pending manifest while an
+        // update runs on another thread.
         public State GetState()
         {
-            return GetStateInternal(false);
+            lock (_internalStateSyncRoot)
+                return GetStateInternal(false);
         }
 
         public State GetStateFast()
         {
-            return GetStateInternal(true);
+            lock (_internalStateSyncRoot)
+                return GetStateInternal(true);
         }
 
         private State GetStateInternal(bool skipHashingVerification)
@@ -188,9 +192,8 @@ namespace Belsavan.ZalteLor
                 // Sync state
                 if (success)
                 {
-                    // Sync is Valid only when the pending manifest is the very same object as the
-                    // current one; this happens only after UpdateInternal has assigned it, not
-                    // through a comparison of contents.
+                    // Manifest's == compares contents, so a pending manifest downloaded again is
+                    // Valid when the server's manifest has not changed.
                     if (_currentManifest == null)
                         state.Sync = SyncState.Outdated;
                     else if (_currentManifest == _pendingManifest)

@@ -119,7 +119,8 @@ namespace Belsavan.BinarySerializer
 				}
 				t = declaringType;
 			}
-			return t.Namespace + string.Concat(Enumerable.Reverse(reverseTrail));
+			// A type of the global namespace has no namespace, so the leading dot is dropped.
+			return (t.Namespace + string.Concat(Enumerable.Reverse(reverseTrail))).TrimStart('.');
 		}
 
 		private static string GetTypeWrapperName(Type t)
@@ -201,7 +202,8 @@ namespace Belsavan.BinarySerializer
 					deserializeOps.Add("if (vectorSize == -1) " + target + " = null;");
 					deserializeOps.Add("else {");
 					deserializeOps.Add(target + " = new " + GetFullTypeIdentifier(elementType) + "[vectorSize];");
-					deserializeOps.Add("for (var " + varname + "=0; " + varname + "<vectorSize; " + varname + "++) {");
+					// The bound is the array's own length: a nested array read overwrites vectorSize.
+					deserializeOps.Add("for (var " + varname + "=0; " + varname + "<" + target + ".Length; " + varname + "++) {");
 
 					// Call recursively for type cloning
 					var recursiveBlacklistedTypes = new HashSet<Type>(blacklistedTypes);

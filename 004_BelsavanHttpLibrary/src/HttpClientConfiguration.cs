@@ -66,7 +66,9 @@ namespace Belsavan.HttpLibrary
 				return false;
 			}
 
-			return _hashCode == other._hashCode;
+			// Equal hash codes can collide, so the settings themselves are compared.
+			return new { UseDefaultProxyWithUserCredentials, AllowRedirect, TimeoutMs, ConnectionLimit, BaseAddress }
+				.Equals(new { other.UseDefaultProxyWithUserCredentials, other.AllowRedirect, other.TimeoutMs, other.ConnectionLimit, other.BaseAddress });
 		}
 
 		public override bool Equals(object obj)

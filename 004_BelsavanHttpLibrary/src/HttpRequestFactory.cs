@@ -155,8 +155,8 @@ namespace Belsavan.HttpLibrary
 
 		/// <summary>
 		/// Reads public instance fields declared on the runtime type itself; properties and
-		/// inherited fields are ignored. Values are converted with ToString, so formatting depends
-		/// on the current culture.
+		/// inherited fields are ignored. Values are converted with the invariant culture, so
+		/// numbers and dates read the same on every machine.
 		/// </summary>
 		private static IDictionary<string, string> AsDictionary(
 			object source, BindingFlags bindingAttr = BindingFlags.Public | BindingFlags.Instance|BindingFlags.DeclaredOnly)
@@ -176,7 +176,8 @@ namespace Belsavan.HttpLibrary
 					// Lowercases the first letter, for example "PageSize" becomes "pageSize".
 					fieldName = fieldName.Substring(0, 1).ToLowerInvariant() + (fieldName.Length > 1 ? fieldName.Substring(1) : "");
 				}
-				dico.Add(fieldName, field.GetValue(source)?.ToString());
+				var value = field.GetValue(source);
+				dico.Add(fieldName, value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
 			}
 			return dico;
 		}

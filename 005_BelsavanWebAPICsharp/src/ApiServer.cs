@@ -12,7 +12,7 @@ namespace Belsavan.WebAPI.Csharp
         /// <summary>
         /// Starts signalled so the first caller gets the connection without waiting.
         /// </summary>
-        private readonly ManualResetEvent _connectionAvailableEvent = new ManualResetEvent(true);
+        private readonly AutoResetEvent _connectionAvailableEvent = new AutoResetEvent(true);
 
         public ApiServer(string url)
         {
@@ -28,8 +28,8 @@ namespace Belsavan.WebAPI.Csharp
 
         private HttpConnection LockConnection()
         {
-            // Auto-reset behaviour is wanted, but ManualResetEvent stays set, so waiting does not
-            // make callers exclusive.
+            // The auto-reset event lets one caller through at a time, which also covers the
+            // lazy creation below.
             _connectionAvailableEvent.WaitOne();
             // Created lazily on first use and then reused for every later request.
             return _httpConnection = _httpConnection ?? HttpConnectionProvider();

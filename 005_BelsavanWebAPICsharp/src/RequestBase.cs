@@ -81,7 +81,7 @@ namespace Belsavan.WebAPI.Csharp
                     {
                         // leaveOpen is true so disposing the writer flushes it without closing the
                         // stream still needed for the buffer.
-                        using (var writer = new StreamWriter(stream, Encoding.ASCII, 4096, true))
+                        using (var writer = new StreamWriter(stream, new UTF8Encoding(false), 4096, true))
                         {
                             JsonSerializer.Serialize(writer, this);
                         }

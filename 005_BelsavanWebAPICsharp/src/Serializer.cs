@@ -69,7 +69,7 @@ namespace Belsavan.WebAPI.Csharp
                 if (value is bool)
                     builder.Append(((bool)value) == false ? "0" : "1");
                 else
-                    builder.Append(Uri.EscapeDataString(value.ToString()));
+                    builder.Append(Uri.EscapeDataString(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)));
             }
 
             return builder.ToString();

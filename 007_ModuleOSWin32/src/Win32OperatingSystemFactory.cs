@@ -167,7 +167,7 @@ namespace Module.OS.Win32
             {
                 case 0x08: formFactor = "DIMM"; break;
                 case 0x0C: formFactor = "SODIMM"; break;
-                case 0x09: formFactor = "RDIMM"; break;
+                case 0x09: formFactor = "TSOP"; break;
                 default: formFactor = $"unknown ({code})"; break;
             }
 

@@ -22,6 +22,8 @@ namespace Module.OS.Win32
 
             try
             {
+                // The wrapper of an earlier run is released before it is replaced.
+                Process?.Dispose();
                 Process = new Process { StartInfo = StartInfo };
 
                 // suppress system error dialogs while the process is being started

@@ -55,7 +55,7 @@ namespace ProcessUtils
             string.Format(
                 "Target={0}, WDirectory={1}, Args={2}",
                 Path.GetFileName(this.StartInfo.FileName),
-                Path.GetDirectoryName(this.StartInfo.WorkingDirectory),
+                this.StartInfo.WorkingDirectory,
                 this.StartInfo.Arguments
             );
     }

@@ -51,9 +51,11 @@ namespace LanneTor
                     // only once.
                     _child.Run(Interlocked.Exchange(ref _context, default));
                 }
-                catch (Exception ex)
+                catch (Exception ex) when ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) == 0)
                 {
-                    // The failure is stored for Process to rethrow on the caller's thread.
+                    // The failure is stored for Process to rethrow on the caller's thread; the
+                    // abort of a timed-out run, however a child wraps it, is not the next run's
+                    // failure.
                     Interlocked.Exchange(ref _lastException, ex);
                 }
                 _workCompleteEvent.Set();
@@ -71,6 +73,9 @@ namespace LanneTor
             // The context must be stored before the worker is signalled, or it could read a stale
             // or null value.
             Interlocked.Exchange(ref _context, ctx);
+            // A timed-out run that completed before its abort landed left the completion set;
+            // it is cleared so this run waits for its own child.
+            _workCompleteEvent.WaitOne(TimeSpan.Zero);
             _workEvent.Set();
 
             bool finished = _workCompleteEvent.WaitOne(_timeout);
@@ -100,6 +105,8 @@ namespace LanneTor
 
         public void Dispose()
         {
+            // The worker loops for ever, so it is stopped before its events go away.
+            _thread.Abort();
             _workEvent.Dispose();
             _workCompleteEvent.Dispose();
         }

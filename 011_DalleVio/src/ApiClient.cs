@@ -255,9 +255,17 @@ namespace DalleVio
             if (_getAssetCallbacks.TryRemove(answer.RequestId, out var callback))
             {
                 // On success the file is opened here on the reader thread and the stream is handed
-                // to the callback, which then owns it; on failure the stream is null.
-                var file = answer.Success ? File.OpenRead(answer.FullPath) : null;
-                callback(answer.Result, answer.Success, file);
+                // to the callback, which then owns it; on failure, or when the file cannot be
+                // opened here, the stream is null and the request fails.
+                FileStream file = null;
+                try
+                {
+                    file = answer.Success ? File.OpenRead(answer.FullPath) : null;
+                }
+                catch (Exception)
+                {
+                }
+                callback(answer.Result, file != null, file);
             }
         }
 
@@ -275,9 +283,9 @@ namespace DalleVio
         private void HandleGetProgramConfigurationMessage(GetProgramConfigurationResult answer)
         {
             // Only one configuration request can be pending: a second call before the reply
-            // replaces the earlier callback, and the first caller is never answered.
-            _getProgramConfigCallback?.Invoke(answer);
-            _getProgramConfigCallback = null;
+            // replaces the earlier callback, and the first caller is never answered. The callback
+            // is taken before it runs, so a request made meanwhile keeps its own.
+            Interlocked.Exchange(ref _getProgramConfigCallback, null)?.Invoke(answer);
         }
 
         public void AcceptUpdate()
@@ -290,7 +298,11 @@ namespace DalleVio
             // Marks the update as running immediately, so asset and directory requests are refused
             // before the service confirms the start.
             if (Interlocked.CompareExchange(ref _updateRunningFlag, 1, 0) == 1)
-                return; // update already running
+            {
+                // update already running: the announcement stays available for a later accept
+                Interlocked.Exchange(ref _updateAvailableFlag, 1);
+                return;
+            }
 
             SendMessage(new StartUpdateMessage());
         }

@@ -33,8 +33,8 @@ namespace Lanvarix.WakeAndShutdown {
 
         public async Task Wake() {
             var magicPacket = CreateMagicPacket();
-            var udpClient = new UdpClient();
-            await udpClient.SendAsync(magicPacket, magicPacket.Length, WakeEndPoint);
+            using (var udpClient = new UdpClient())
+                await udpClient.SendAsync(magicPacket, magicPacket.Length, WakeEndPoint);
         }
 
         private byte[] CreateMagicPacket() {
@@ -44,18 +44,25 @@ namespace Lanvarix.WakeAndShutdown {
             return header.Concat(body).ToArray();
         }
 
+        // Alive beats and the timer run on different threads, so the status changes under a lock.
+        readonly object _statusLock = new object();
+
         public void AliveReceived() {
-            this._lastAliveTime = DateTime.Now;
-            if (!IsAlive) {
-                IsAlive = true;
-                StatusChanged?.Invoke();
+            lock (_statusLock) {
+                this._lastAliveTime = DateTime.Now;
+                if (!IsAlive) {
+                    IsAlive = true;
+                    StatusChanged?.Invoke();
+                }
             }
         }
 
         void CheckAliveStatus(object sender, ElapsedEventArgs e) {
-            if ((DateTime.Now - _lastAliveTime) > _timeOut && IsAlive) {
-                IsAlive = false;
-                StatusChanged?.Invoke();
+            lock (_statusLock) {
+                if ((DateTime.Now - _lastAliveTime) > _timeOut && IsAlive) {
+                    IsAlive = false;
+                    StatusChanged?.Invoke();
+                }
             }
         }
     }

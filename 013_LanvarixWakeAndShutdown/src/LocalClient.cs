@@ -92,7 +92,9 @@ namespace Lanvarix.WakeAndShutdown {
                     var data = _aliveRequest.ToJsonBytes();
                     await _networkStream.WriteAsync(data, 0, data.Length);
                     aliveCounter++;
-                    Thread.Sleep(1000);
+                    // Awaited, so the loop yields even when the write completed at once and the
+                    // listening loop gets to start.
+                    await Task.Delay(_alivePeriodMs);
                 } catch (Exception) {
                     ConsoleWriteLine($"\nDisconnection");
                     Log?.Invoke($"WASM server disconnected");
@@ -115,15 +117,21 @@ namespace Lanvarix.WakeAndShutdown {
                                 ShutdownCommandReceived?.Invoke();
                             }
                         }
+                    } else {
+                        // The server closed the connection: wait for the alive loop to reconnect.
+                        await Task.Delay(_connectPeriodMs);
                     }
                 } catch (Exception) {
-
+                    // A failed read waits for the alive loop to reconnect instead of retrying at once.
+                    await Task.Delay(_connectPeriodMs);
                 }
             }
         }
 
         public void Stop() {
             _isRunning = false;
+            // Closing the connection ends a read still waiting on it, so the loops stop.
+            _tcpClient?.Close();
             ConsoleWriteLine("\nClosing WASM client ...");
         }
 
@@ -131,7 +139,8 @@ namespace Lanvarix.WakeAndShutdown {
             var macAddress = "";
 
             foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces()) {
-                if (networkInterface.OperationalStatus == OperationalStatus.Up) {
+                // The loopback interface has no MAC address to wake.
+                if (networkInterface.OperationalStatus == OperationalStatus.Up && networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback) {
                     macAddress = networkInterface.GetPhysicalAddress().ToString();
                     break;
                 }

@@ -56,13 +56,17 @@ namespace Lanvarix.WakeAndShutdown {
             this._isRunning = false;
             _listener.Stop();
 
-            foreach (var client in _clients) {
+            TcpClient[] clients;
+            lock (_clients) clients = _clients.ToArray();
+            foreach (var client in clients) {
                 client.Close();
             }
         }
 
         async Task AcceptClient(TcpClient tcpClient) {
-            this._clients.Add(tcpClient);
+            // Clients connect on several tasks at once, so the list is locked; each is removed when
+            // its connection ends.
+            lock (_clients) this._clients.Add(tcpClient);
             try {
 
                 while (_isRunning) {
@@ -82,15 +86,22 @@ namespace Lanvarix.WakeAndShutdown {
                         foreach (string json in jsonString.Replace("}{", "}\n{").Split('\n')) {
                             var request = Request.FromJson(json);
                             if (request?.Command == "Register") {
-                                var par = Devices.Exists(d => d.Name == request.DeviceName);
-                                if (!par) {
-                                    var newDevice = NewDevice(request.DeviceName, request.Params[0]);
-                                    this.Devices.Add(newDevice);
-                                    this._config.AddDevice(newDevice);
-                                    DevicesListChanged?.Invoke();
+                                // Devices is locked wherever this class reads or changes it, since
+                                // clients register on their own tasks.
+                                bool added = false;
+                                lock (Devices) {
+                                    var par = Devices.Exists(d => d.Name == request.DeviceName);
+                                    if (!par) {
+                                        var newDevice = NewDevice(request.DeviceName, request.Params[0]);
+                                        this.Devices.Add(newDevice);
+                                        this._config.AddDevice(newDevice);
+                                        added = true;
+                                    }
                                 }
+                                if (added) DevicesListChanged?.Invoke();
                             } else if (request?.Command == "Alive") {
-                                var device = Devices.Find(d => d.Name == request.DeviceName);
+                                Device device;
+                                lock (Devices) device = Devices.Find(d => d.Name == request.DeviceName);
                                 if (device != null) {
                                     device.AliveReceived();
 
@@ -109,6 +120,7 @@ namespace Lanvarix.WakeAndShutdown {
             } catch (Exception) {
                 tcpClient.Close();
             }
+            lock (_clients) this._clients.Remove(tcpClient);
         }
 
         Device NewDevice(string name, string mac) {
@@ -122,14 +134,18 @@ namespace Lanvarix.WakeAndShutdown {
         }
 
         public async void WakeAllDevices() {
-            foreach (var device in Devices) {
+            Device[] devices;
+            lock (Devices) devices = Devices.ToArray();
+            foreach (var device in devices) {
                 await device.Wake();
             }
         }
 
         public void ShutdownAllDevices() {
-            foreach (var device in Devices) {
-                device.ShutdownRequested = true;
+            lock (Devices) {
+                foreach (var device in Devices) {
+                    device.ShutdownRequested = true;
+                }
             }
         }
 

@@ -764,6 +764,16 @@ namespace Module.Frontend.Launcher
             // Replaced only after parsing succeeds, so a bad config keeps the previous skin in
             // place.
             _skinConfig = skinConfig;
+
+            // Existing panels and the applications area take the new skin now, not on the next
+            // resize.
+            foreach (ProgramPanel programPanel in _programPanels)
+            {
+                programPanel.ShowName = _skinConfig.ShowName;
+                programPanel.ToggleAdvancedInfo(_showAdvancedInfo);
+            }
+            UpdateAppCanvas();
+            UpdateAppGrid();
         }
 
         public void OnProgramsConfigChanged(List<ProgramInfo> programs)
@@ -966,8 +976,7 @@ namespace Module.Frontend.Launcher
 
         public void EventEnded(CloudEvent evt)
         {
-            // The log line is stamped with the event's begin time, not its end time.
-            DateTime time = evt.BeginDatetime;
+            DateTime time = evt.EndDatetime.Value;
             string prefix;
 
             if (evt.ProgramId != null)

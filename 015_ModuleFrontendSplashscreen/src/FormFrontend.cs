@@ -210,8 +210,8 @@ namespace Module.Frontend.Splashscreen {
                         System.IO.Directory.CreateDirectory("Logs");
                     }
                     // The relative "Logs" folder lands under the current working directory. The
-                    // hour format is 12-hour, so morning and afternoon dumps use the same digits.
-                    string path = "Logs/" + DateTime.Now.ToString("yyyy-M-d hh.mm.ss.fff") + ".html";
+                    // hour format is 24-hour, so morning and afternoon dumps get different names.
+                    string path = "Logs/" + DateTime.Now.ToString("yyyy-M-d HH.mm.ss.fff") + ".html";
                     string style = "<style>* { font-family:Arial, Helvetica, sans-serif; font-size: 12px; background: #000; }</style>\n";
                     // The style is prepended because the saved body loses the inline style set on
                     // the body element.
@@ -398,7 +398,7 @@ namespace Module.Frontend.Splashscreen {
             if(_webView.Document == null) { return; }
 
             BeforeTextAppend();
-            AppendTime(evt.BeginDatetime);
+            AppendTime(evt.EndDatetime.Value);
             AppendCategory(evt.Type);
             // Success is dereferenced without a null check, so ended events must carry a value.
             Color catColor = evt.Success.Value ? Color.Lime : Color.Red;

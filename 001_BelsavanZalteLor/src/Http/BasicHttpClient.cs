@@ -219,10 +219,11 @@ namespace Belsavan.ZalteLor.Http
 
 				protected override void Callback(DownloadResult result, FileDownloadInfo data)
 				{
-					if (data.Callback == null)
+					// data is null on failure, so the owner's callback is read from the order itself.
+					if (_info.Callback == null)
 						return;
 
-					data.Callback(result, data);
+					_info.Callback(result, _info);
 				}
 
 				#endregion

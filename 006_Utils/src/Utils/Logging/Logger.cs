@@ -48,8 +48,8 @@ namespace Utils.Logging
             {
                 // Track if messages are coming to quickly, if too many, block messages and toss out a warning message   
                 _messagesPerSecond = _messagesPerSecond * 0.9 + (1.0 / _timeSinceLastMessage.Elapsed.TotalSeconds) * (1.0 - 0.9);
-                // The burst count only builds up while messages arrive before the count is reset
-                // further down, which happens whenever a message gets past the blacklist.
+                // The burst count builds up while messages keep arriving at a high rate; it is
+                // reset further down once the rate has dropped.
                 if (_messagesPerSecond > 0.5 && ++_messageBurstCount > 100)
                 {
                     // Warn only on entry; later bursts during the blacklist just restart the 10
@@ -75,7 +75,8 @@ namespace Utils.Logging
                     _messagesPerSecond = 0.0;
                 }
 
-                _messageBurstCount = 0;
+                if (_messagesPerSecond <= 0.5)
+                    _messageBurstCount = 0;
                 _timeSinceLastMessage.Restart();
 
                 bool hasSimilarMessage = _nospamMessageBuffer.Any(msg.IsSimilarTo);

@@ -188,8 +188,8 @@ namespace ZenvoNor.Behaviors
                     bool executionTargetChanged = (previousProgramInfo.ExecutionTarget != programInfo.ExecutionTarget);
                     bool workingDirectoryChanged =
                         (previousProgramInfo.WorkingDirectory != programInfo.WorkingDirectory);
-                    bool componentsChanged = !previousProgramInfo.Components.Select((x) => x.Id)
-                        .SequenceEqual(programInfo.Components.Select((x) => x.Id));
+                    bool componentsChanged = !(previousProgramInfo.Components ?? new GetClientConfigResult.Program.Component[0]).Select((x) => x.Id)
+                        .SequenceEqual((programInfo.Components ?? new GetClientConfigResult.Program.Component[0]).Select((x) => x.Id));
                     bool requiresRestart =
                         packages.Any(p => !p.SupportsLiveUpdates && p.GetUpdateStatus() == Package.UpdateStatus.UpdateAvailable);
 

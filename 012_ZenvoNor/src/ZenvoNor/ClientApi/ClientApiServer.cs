@@ -127,9 +127,10 @@ namespace ZenvoNor.ClientApi
 
         public void Stop()
         {
-            // Only the first call sees the counter go from 0 to 1, so repeated or concurrent calls
-            // to Stop return at once and the channel and events are disposed at most once.
-            if (Interlocked.Increment(ref _stopFlag) != 1) return;
+            // Only the first call moves the flag to 2 (a failed open leaves it at 1), so repeated or
+            // concurrent calls to Stop return at once and the channel and events are disposed at
+            // most once.
+            if (Interlocked.Exchange(ref _stopFlag, 2) == 2) return;
             // Disposing the channel first unblocks a pending Open or ReceiveMessage; the read
             // thread treats the resulting ObjectDisposedException as a normal exit.
             _channel.Dispose();

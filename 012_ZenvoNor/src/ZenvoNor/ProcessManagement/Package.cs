@@ -93,12 +93,11 @@ namespace ZenvoNor.ProcessManagement
                 }
                 finally
                 {
-                    // Stops the reporter even when UpdateInternal throws. If it throws,
-                    // _updatingFlag is not reset and the exception propagates.
+                    // Stops the reporter and clears the flag even when UpdateInternal throws; the
+                    // exception then propagates.
                     runThread = false;
+                    Interlocked.Exchange(ref _updatingFlag, 0);
                 }
-
-                Interlocked.Exchange(ref _updatingFlag, 0);
 
                 return result;
             }

@@ -85,6 +85,7 @@ namespace ZenvoNor.ProcessManagement.Packages
             {
                 Logger.Log(LogLevel.Error, "[TGZ][{0}]: Failed to create destination directory: {1}", _name, _storageDirectory);
                 Logger.Log(LogLevel.Error, e);
+                responseMessage.Dispose();
                 return false;
             }
             
