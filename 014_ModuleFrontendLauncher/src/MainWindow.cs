@@ -123,7 +123,7 @@ namespace Module.Frontend.Launcher
 
                     // Hour and minute fields keep the file name free of ':', which is not allowed
                     // in Windows paths. The name is relative to the current working directory.
-                    string filename = $@"Logs/{DateTime.Now:yyyy-M-d hh.mm.ss.fff}.html";
+                    string filename = $@"Logs/{DateTime.Now:yyyy-M-d HH.mm.ss.fff}.html";
                     string html = "<style>* { font-family:Arial, Helvetica, sans-serif; font-size: 12px; background: #000; }</style>\n";
 
                     // Lines are joined into one string in memory. There can be at most MaxLogs
