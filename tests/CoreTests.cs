@@ -49,6 +49,7 @@ namespace ZenvoNor.Tests
         [Fact]
         public void ClientAnnouncesConfiguresInstallsStartsAndAnswersTheExampleProgram()
         {
+            UtilsTests.WaitUntilLogsPass();
             CopyDirectory(Path.Combine(OsModuleTests.RepoRoot, "artifacts", "components", "example"), Path.Combine(_core.Components, "example"));
             Directory.CreateDirectory(Path.Combine(_core.Components, "data"));
             File.WriteAllText(Path.Combine(_core.Components, "data", "a.txt"), "data file");
@@ -112,6 +113,7 @@ namespace ZenvoNor.Tests
         [Fact]
         public void ProgramStartAskedByTheFrontendIsMadeOnTheClientThread()
         {
+            UtilsTests.WaitUntilLogsPass();
             var dir = Path.Combine(_core.Folder, "on-request");
             OsModuleTests.MakeScript(dir, "wait.sh", "sleep 30");
             File.WriteAllText(_core.ConfigFile, @"{""logLevel"":""Info"",""programs"":[{""id"":5,""autostart"":false,""name"":""on request"",
@@ -203,6 +205,7 @@ namespace ZenvoNor.Tests
         [Fact]
         public void ServerApiManagerDeliversLogsEventsAndStatisticsAndActsOnOrders()
         {
+            UtilsTests.WaitUntilLogsPass();
             _core.NewTree();
             File.WriteAllText(_core.OrdersFile, @"{""orders"":[{""id"":41,""kind"":""RebootDevice""},{""id"":42,""kind"":""getGlobalsCfg""}]}");
             var state = new State();

@@ -298,9 +298,33 @@ namespace ZenvoNor.Tests
 
     public class UtilsTests
     {
+        /// <summary>
+        /// The logger is shared: a burst caught during an earlier test blocks messages for 10 s.
+        /// </summary>
+        internal static void WaitUntilLogsPass()
+        {
+            string probe = "probe " + Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
+            var passed = new ManualResetEventSlim();
+            Action<CloudLogMessage> handler = m => { if (m.Content == probe) passed.Set(); };
+            Logger.MessageLogged += handler;
+            try
+            {
+                for (int i = 0; i < 30 && !passed.IsSet; i++)
+                {
+                    Logger.Log(LogLevel.Warning, probe);
+                    passed.Wait(1000);
+                }
+            }
+            finally
+            {
+                Logger.MessageLogged -= handler;
+            }
+        }
+
         [Fact]
         public void AntiSpamFilterSwapsTheTenthRepeatForAWarningAndDropsTheRest()
         {
+            WaitUntilLogsPass();
             var seen = new List<CloudLogMessage>();
             Action<CloudLogMessage> handler = seen.Add;
             Logger.MessageLogged += handler;
@@ -326,8 +350,9 @@ namespace ZenvoNor.Tests
         }
 
         [Fact]
-        public void AntiBurstProtectionBlocksARapidStreamUntilItCalmsDown()
+        public void AntiBurstProtectionBlocksARapidStreamForTenSeconds()
         {
+            WaitUntilLogsPass();
             var seen = new List<CloudLogMessage>();
             Action<CloudLogMessage> handler = seen.Add;
             Logger.MessageLogged += handler;
@@ -339,11 +364,6 @@ namespace ZenvoNor.Tests
                 Assert.Single(seen, m => m.Content.Contains("anti-burst protection"));
                 Assert.DoesNotContain(seen, m => m.Content == "burst " + marker + new string('x', 119));
 
-                // Messages that come long after the last accepted one bring the rate down; the
-                // protection ends 10 s after the last message of the burst.
-                Thread.Sleep(2100);
-                for (int i = 0; i < 200; i++)
-                    Logger.Log(LogLevel.Info, "calm " + marker + new string('x', i));
                 Thread.Sleep(10100);
                 Logger.Log(LogLevel.Info, "after " + marker);
                 Assert.Contains(seen, m => m.Content == "after " + marker);

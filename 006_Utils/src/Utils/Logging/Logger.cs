@@ -49,7 +49,8 @@ namespace Utils.Logging
                 // Track if messages are coming to quickly, if too many, block messages and toss out a warning message   
                 _messagesPerSecond = _messagesPerSecond * 0.9 + (1.0 / _timeSinceLastMessage.Elapsed.TotalSeconds) * (1.0 - 0.9);
                 // The burst count builds up while messages keep arriving at a high rate; it is
-                // reset further down once the rate has dropped.
+                // reset further down once the rate has dropped, and here once a burst has been
+                // caught, so only another 100 messages extend the blacklist.
                 if (_messagesPerSecond > 0.5 && ++_messageBurstCount > 100)
                 {
                     // Warn only on entry; later bursts during the blacklist just restart the 10
@@ -60,6 +61,7 @@ namespace Utils.Logging
                         MessageLogged(warningMsg);
                     }
                     _tooManyMessagesBlacklistTimer.Restart();
+                    _messageBurstCount = 0;
                 }
 
                 // if there is a too-many-messages situation, we have a temporary blacklist
