@@ -303,7 +303,7 @@ namespace ZenvoNor.Tests
         /// </summary>
         internal static void WaitUntilLogsPass()
         {
-            string probe = "probe " + Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
+            string probe = "probe " + NewMarker();
             var passed = new ManualResetEventSlim();
             Action<CloudLogMessage> handler = m => { if (m.Content == probe) passed.Set(); };
             Logger.MessageLogged += handler;
@@ -321,8 +321,16 @@ namespace ZenvoNor.Tests
             }
         }
 
-        [Fact]
-        public void AntiSpamFilterSwapsTheTenthRepeatForAWarningAndDropsTheRest()
+        /// <summary>
+        /// Letters only, since messages that differ only in digits count as alike.
+        /// </summary>
+        private static string NewMarker() => Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
+
+        /// <summary>
+        /// Runs test once the logger lets messages through, with the messages it passes on and a
+        /// fresh marker.
+        /// </summary>
+        private static void WithLoggedMessages(Action<List<CloudLogMessage>, string> test)
         {
             WaitUntilLogsPass();
             var seen = new List<CloudLogMessage>();
@@ -330,7 +338,19 @@ namespace ZenvoNor.Tests
             Logger.MessageLogged += handler;
             try
             {
-                string marker = Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
+                test(seen, NewMarker());
+            }
+            finally
+            {
+                Logger.MessageLogged -= handler;
+            }
+        }
+
+        [Fact]
+        public void AntiSpamFilterSwapsTheTenthRepeatForAWarningAndDropsTheRest()
+        {
+            WithLoggedMessages((seen, marker) =>
+            {
                 for (int i = 0; i < 15; i++)
                     Logger.Log(LogLevel.Info, "spam {0} {1}", marker, i);
                 Logger.Log(LogLevel.Info, "different " + marker);
@@ -342,23 +362,14 @@ namespace ZenvoNor.Tests
                 Assert.Single(seen, m => m.Content.Contains("anti-spam protection"));
                 Assert.Single(seen, m => m.Content == "different " + marker);
                 Assert.Equal(12, seen.Count(m => m.Content == "debug " + marker));
-            }
-            finally
-            {
-                Logger.MessageLogged -= handler;
-            }
+            });
         }
 
         [Fact]
         public void AntiBurstProtectionBlocksARapidStreamForTenSeconds()
         {
-            WaitUntilLogsPass();
-            var seen = new List<CloudLogMessage>();
-            Action<CloudLogMessage> handler = seen.Add;
-            Logger.MessageLogged += handler;
-            try
+            WithLoggedMessages((seen, marker) =>
             {
-                string marker = Guid.NewGuid().ToString("N").Where(char.IsLetter).Aggregate("", (s, c) => s + c);
                 for (int i = 0; i < 120; i++)
                     Logger.Log(LogLevel.Info, "burst " + marker + new string('x', i));
                 Assert.Single(seen, m => m.Content.Contains("anti-burst protection"));
@@ -367,11 +378,7 @@ namespace ZenvoNor.Tests
                 Thread.Sleep(10100);
                 Logger.Log(LogLevel.Info, "after " + marker);
                 Assert.Contains(seen, m => m.Content == "after " + marker);
-            }
-            finally
-            {
-                Logger.MessageLogged -= handler;
-            }
+            });
         }
 
         [Fact]
