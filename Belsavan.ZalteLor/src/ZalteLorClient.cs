@@ -150,7 +150,7 @@ namespace Belsavan.ZalteLor
                 // earlier.
                 double currentProgress = ((double)Interlocked.Add(ref localInfo.DownloadedBytes, x.Size)) / Interlocked.Read(ref localInfo.TotalBytesToDownload);
                 Interlocked.Exchange(ref localInfo.CurrentFilename, x.Filename);
-                Interlocked.Exchange(ref localInfo.Progress, ((double)currentProgress) * 0.5);
+                Interlocked.Exchange(ref localInfo.Progress, currentProgress * 0.5);
                 progress(localInfo);
             };
 
