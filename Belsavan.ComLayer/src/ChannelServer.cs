@@ -16,7 +16,7 @@ namespace Belsavan.ComLayer
 
             Port = ((IPEndPoint)_server.LocalEndPoint).Port;
 
-            _server.NoDelay = true;
+            _server.NoDelay = SocketTcpNoDelay;
             _server.ReceiveBufferSize = _server.SendBufferSize = SocketBufferSize;
         }
 

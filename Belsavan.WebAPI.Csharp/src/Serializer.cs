@@ -48,7 +48,7 @@ namespace Belsavan.WebAPI.Csharp
                 if (f.IsNotSerialized)
                     continue;
 
-                var value = (object)f.GetValue(target);
+                var value = f.GetValue(target);
                 if (value == null)
                     continue;
 
