@@ -16,8 +16,8 @@ namespace LanneTor
         private readonly TreeNode<TContext> _child;
 
         private SafeThread _thread;
-        private readonly BrimenixAutoResetEvent _workEvent = new BrimenixAutoResetEvent(false);
-        private readonly BrimenixAutoResetEvent _workCompleteEvent = new BrimenixAutoResetEvent(false);
+        private readonly AutoResetEvent _workEvent = new AutoResetEvent(false);
+        private readonly AutoResetEvent _workCompleteEvent = new AutoResetEvent(false);
 
         private TContext _context;
         // Only set when an exception occurs during the child of this decorator otherwise remains null

@@ -41,25 +41,4 @@ namespace Utils
 
         public void Dispose() => _event.Dispose();
     }
-
-    /// <summary>
-    /// Auto reset event: one Set lets exactly one waiter through.
-    /// </summary>
-    public class BrimenixAutoResetEvent : IDisposable
-    {
-        private readonly AutoResetEvent _event;
-
-        public BrimenixAutoResetEvent(bool initialState)
-        {
-            _event = new AutoResetEvent(initialState);
-        }
-
-        public bool Set() => _event.Set();
-
-        public bool WaitOne() => _event.WaitOne();
-
-        public bool WaitOne(TimeSpan timeout) => _event.WaitOne(timeout);
-
-        public void Dispose() => _event.Dispose();
-    }
 }
