@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build ZenvoNor.slnx -v q -nologo >/dev/null
-out="$PWD/010_DynamicLoader/Splashscreen/bin/Debug/net48"
+out="$PWD/DynamicLoader/Splashscreen/bin/Debug/net48"
 mkdir -p artifacts/run
 mono stubs/PelraNoServer/bin/Debug/net48/PelraNoServer.exe 8231 stubs/PelraNoServer/device-config.json \
   stubs/PelraNoServer/orders.json artifacts/components > artifacts/run/pelrano.log 2>&1 &

@@ -58,7 +58,7 @@ namespace ZenvoNor.Tests
         public void SplashscreenProgramRunsTheClientInAShadowCopyDomain()
         {
             File.WriteAllText(_core.ConfigFile, "{\"logLevel\":\"Info\",\"programs\":[]}");
-            var built = Path.Combine(OsModuleTests.RepoRoot, "010_DynamicLoader", "Splashscreen", "bin", "Debug", "net48");
+            var built = Path.Combine(OsModuleTests.RepoRoot, "DynamicLoader", "Splashscreen", "bin", "Debug", "net48");
             var install = Path.Combine(_core.Folder, "splash");
             CoreTests.CopyDirectory(built, install);
             var config = Path.Combine(install, "ZenvoNor.Win32.Splashscreen.exe.config");
