@@ -75,7 +75,6 @@ namespace DalleVio
         {
             Interlocked.Increment(ref _exitFlag);
             _writerThreadClosedEvent.WaitOne(TimeSpan.FromSeconds(10));
-            return;
         }
 
         private bool ExitFlagRaised => Interlocked.Read(ref _exitFlag) > 0;
@@ -191,23 +190,23 @@ namespace DalleVio
 
                     switch (msg)
                     {
-                        case GetAssetResultMessage msg2:
-                            HandleGetAssetResultMessage(msg2);
+                        case GetAssetResultMessage assetResult:
+                            HandleGetAssetResultMessage(assetResult);
                             break;
-                        case GetStorageDirectoryResultMessage msg2:
-                            HandleGetStorageDirectoryMessage(msg2);
+                        case GetStorageDirectoryResultMessage directoryResult:
+                            HandleGetStorageDirectoryMessage(directoryResult);
                             break;
-                        case UpdateStartedMessage msg1:
-                            HandleUpdateStartedMessage(msg1);
+                        case UpdateStartedMessage updateStarted:
+                            HandleUpdateStartedMessage(updateStarted);
                             break;
-                        case UpdateCompleteMessage msg1:
-                            HandleUpdateCompleteMessage(msg1);
+                        case UpdateCompleteMessage updateComplete:
+                            HandleUpdateCompleteMessage(updateComplete);
                             break;
-                        case UpdateAvailableMessage msg1:
-                            HandleUpdateAvailableMessage(msg1);
+                        case UpdateAvailableMessage updateAvailable:
+                            HandleUpdateAvailableMessage(updateAvailable);
                             break;
-                        case GetProgramConfigurationResult msg8:
-                            HandleGetProgramConfigurationMessage(msg8);
+                        case GetProgramConfigurationResult configurationResult:
+                            HandleGetProgramConfigurationMessage(configurationResult);
                             break;
                         // Message types without a handler are dropped silently.
                         default:
