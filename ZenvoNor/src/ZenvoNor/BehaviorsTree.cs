@@ -217,7 +217,7 @@ namespace ZenvoNor
 						FactoryBinder.Frontend.OnSubTaskChanged(
 							"Downloading configuration (attempt {0}/{1})",
 							ctx.NumDownloadConfigAttempts + 1,
-							2
+							ConfigBehaviors.MaxDownloadConfigAttempts
 						);
 
 						GetClientConfigRequest configRequest = new GetClientConfigRequest();

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System .Reflection;
+using System.Reflection;
 using LanneTor;
 using ZenvoNor.Behaviors.Helpers;
 using ZenvoNor.HttpServices;
@@ -26,12 +26,11 @@ namespace ZenvoNor.Behaviors
                 new ActionNode<State>("Init ClientUpdateReader",
                     ctx =>
                     {
-                        var us = new CustomZaltelorReader(
+                        ctx.ClientUpdateReader = new CustomZaltelorReader(
                             "Client Update",
                             mainDirPath,
                             getFileUri,
                             Locales.Instance.FileSyncHttpConnection);
-                        ctx.ClientUpdateReader = us;
                     })));
 
             seq.Add(Error("Failed to init zaltelor"));

@@ -97,7 +97,7 @@ namespace ZenvoNor.Behaviors
             {
                 // If creating the directory throws, the negated Debug still succeeds, so a failure
                 // only logs and does not stop applying the config.
-                new ActionNode<State>("Create Programs directory", a =>
+                new ActionNode<State>("Create Programs directory", ctx =>
                 {
                     Directory.CreateDirectory(Locales.Instance.LocalDataStoragePath);
                 }),
@@ -139,47 +139,47 @@ namespace ZenvoNor.Behaviors
         /// Swaps pending into active and clears pending, so PendingServerConfig is null afterwards;
         /// a first run treats every program as new.
         /// </summary>
-        static void ApplyConfigAction(State a)
+        static void ApplyConfigAction(State ctx)
         {
             GetClientConfigResult.Program[] previousPrograms =
-                a.ActiveServerConfig == null ? new GetClientConfigResult.Program[0] : a.ActiveServerConfig.Programs;
-            a.ActiveServerConfig = a.PendingServerConfig;
-            a.PendingServerConfig = null;
+                ctx.ActiveServerConfig == null ? new GetClientConfigResult.Program[0] : ctx.ActiveServerConfig.Programs;
+            ctx.ActiveServerConfig = ctx.PendingServerConfig;
+            ctx.PendingServerConfig = null;
 
             // Programs whose Id is absent from the previous config are shown as Pending before any
             // updating begins.
-            foreach (GetClientConfigResult.Program pinfo in a.ActiveServerConfig.Programs.Where(p1 =>
+            foreach (GetClientConfigResult.Program pinfo in ctx.ActiveServerConfig.Programs.Where(p1 =>
                 previousPrograms.All(p2 => !(p1.Id == p2.Id))))
             {
 
                 FactoryBinder.Frontend.OnProgramUpdateStatusChanged(pinfo.Id, ProgramUpdateStatus.Pending);
             }
 
-            a.ServerApiManager.LogLevelThreshold = a.ActiveServerConfig.LogLevel;
+            ctx.ServerApiManager.LogLevelThreshold = ctx.ActiveServerConfig.LogLevel;
 
             // Stop all programs that are missing in the new config
             int[] removedProgramBlsIds = previousPrograms
-                .Where(p1 => a.ActiveServerConfig.Programs.All(p2 => !(p1.Id == p2.Id))).Select(pinfo =>
+                .Where(p1 => ctx.ActiveServerConfig.Programs.All(p2 => !(p1.Id == p2.Id))).Select(pinfo =>
                     pinfo.Id).ToArray();
             // Removed programs are stopped before updating and starting others, so their processes
             // do not outlive the config.
-            a.ProcessManager.StopByBlsProgramId(removedProgramBlsIds,
+            ctx.ProcessManager.StopByBlsProgramId(removedProgramBlsIds,
                 "Applying new client config. This program has been removed in newest config.");
 
             // Loop through updated programs
             foreach (GetClientConfigResult.Program previousProgramInfo in previousPrograms.Where(p1 =>
-                a.ActiveServerConfig.Programs.Any(p2 => p1.Id == p2.Id)))
+                ctx.ActiveServerConfig.Programs.Any(p2 => p1.Id == p2.Id)))
             {
                 Logger.Log(LogLevel.Info, "Checking existing application: {0}",
                     previousProgramInfo.PrettyString());
                 
                 GetClientConfigResult.Program programInfo =
-                    a.ActiveServerConfig.Programs.First(x => x.Id == previousProgramInfo.Id);
+                    ctx.ActiveServerConfig.Programs.First(x => x.Id == previousProgramInfo.Id);
 
-                IList<Package> packages = GetPackagesFromConfig(programInfo, a);
+                IList<Package> packages = GetPackagesFromConfig(programInfo, ctx);
 
                 // Update the settings of the managed process
-                if (a.ProcessManager.IsManagingByBlsProgramId(programInfo.Id))
+                if (ctx.ProcessManager.IsManagingByBlsProgramId(programInfo.Id))
                 {
                     // Any change in launch settings, the ordered list of component ids, or a
                     // pending update for a package without live update support forces a restart of
@@ -198,7 +198,7 @@ namespace ZenvoNor.Behaviors
 
                     // Running programs are handed to the process manager, which decides how to
                     // apply packages; they are not updated here.
-                    a.ProcessManager.NotifyReconfigureByBlsProgramId(programInfo.Id, programInfo, packages, restart);
+                    ctx.ProcessManager.NotifyReconfigureByBlsProgramId(programInfo.Id, programInfo, packages, restart);
                 }
                 else
                 {
@@ -208,7 +208,7 @@ namespace ZenvoNor.Behaviors
                     // program as failed but the rest are still tried.
                     foreach (Package package in packages.Where(p =>
                         p.GetUpdateStatus() == Package.UpdateStatus.UpdateAvailable))
-                        programReady &= UpdatePackage(package, programInfo, a);
+                        programReady &= UpdatePackage(package, programInfo, ctx);
 
                     if (!programReady)
                     {
@@ -221,8 +221,8 @@ namespace ZenvoNor.Behaviors
 
                         // Start the program if set to autostart and not started already
                         if (programInfo.Autostart && !previousProgramInfo.Autostart &&
-                            !a.ProcessManager.IsManagingByBlsProgramId(programInfo.Id))
-                            LauncherBehaviors.StartProgram(programInfo, a);
+                            !ctx.ProcessManager.IsManagingByBlsProgramId(programInfo.Id))
+                            LauncherBehaviors.StartProgram(programInfo, ctx);
                     }
                 }
 
@@ -237,15 +237,15 @@ namespace ZenvoNor.Behaviors
             }
 
             // Loop through new programs
-            foreach (GetClientConfigResult.Program programInfo in a.ActiveServerConfig.Programs.Where(p1 =>
+            foreach (GetClientConfigResult.Program programInfo in ctx.ActiveServerConfig.Programs.Where(p1 =>
                 previousPrograms.All(p2 => !(p1.Id == p2.Id))))
             {
                 Logger.Log(LogLevel.Info, "Checking new application: {0}", programInfo.PrettyString());
 
                 bool programReady = true;
-                IList<Package> packages = GetPackagesFromConfig(programInfo, a);
+                IList<Package> packages = GetPackagesFromConfig(programInfo, ctx);
                 // New programs update every package, not only those reporting an update.
-                foreach (Package package in packages) programReady &= UpdatePackage(package, programInfo, a);
+                foreach (Package package in packages) programReady &= UpdatePackage(package, programInfo, ctx);
 
                 if (!programReady)
                 {
@@ -258,7 +258,7 @@ namespace ZenvoNor.Behaviors
 
                     // Start the program if set to autostart
                     if (programInfo.Autostart)
-                        LauncherBehaviors.StartProgram(programInfo, a, packages);
+                        LauncherBehaviors.StartProgram(programInfo, ctx, packages);
                 }
 
                 // Garbage collect packages
@@ -267,7 +267,7 @@ namespace ZenvoNor.Behaviors
             }
         }
 
-        public static IList<Package> GetPackagesFromConfig(GetClientConfigResult.Program programInfo, State a)
+        public static IList<Package> GetPackagesFromConfig(GetClientConfigResult.Program programInfo, State ctx)
         {
             // Null components give an empty list, so the program counts as ready with nothing to
             // update.
@@ -292,14 +292,14 @@ namespace ZenvoNor.Behaviors
                         case GetClientConfigResult.Program.Component.TypeEnum.zalteLor:
                             // In the zalteLor package pkg.ClientStoragePath is actually the path to the zalteLor file storage,
                             // zalteLor binaries will be stored at the application program directory _anyway_.
-                            string filesStoragePath = new DynamicPath(pkg.ClientStoragePath).Resolve(a.DynamicPathVars);
+                            string filesStoragePath = new DynamicPath(pkg.ClientStoragePath).Resolve(ctx.DynamicPathVars);
                             var zaltelorReader = new CustomZaltelorReader(pkg.Name, filesStoragePath, 
                                 pkg.Url, Locales.Instance.FileSyncHttpConnection);
 
                             package = new ZalteLorPackage(pkg.Name, zaltelorReader, pkg.RestartProgramOnUpdate);
                             break;
                         case GetClientConfigResult.Program.Component.TypeEnum.zalteLorBinary:
-                            string programPath = new DynamicPath(pkg.ClientStoragePath).Resolve(a.DynamicPathVars);
+                            string programPath = new DynamicPath(pkg.ClientStoragePath).Resolve(ctx.DynamicPathVars);
                             // Temporary path for zaltelor metadata
                             string zaltelorPath = Path.Combine(programPath, "__zaltelorStorage");
 
@@ -309,7 +309,7 @@ namespace ZenvoNor.Behaviors
                             package = new ZalteLorPackage(pkg.Name, binaryReader, pkg.RestartProgramOnUpdate, programPath);
                             break;
                         case GetClientConfigResult.Program.Component.TypeEnum.tgz:
-                            string tgzPath = new DynamicPath(pkg.ClientStoragePath).Resolve(a.DynamicPathVars);
+                            string tgzPath = new DynamicPath(pkg.ClientStoragePath).Resolve(ctx.DynamicPathVars);
                             package = new TgzPackage(pkg.Name, pkg.Url, tgzPath);
                             break;
                         default:
@@ -332,11 +332,11 @@ namespace ZenvoNor.Behaviors
             return packages;
         }
 
-        public static bool UpdatePackage(Package package, GetClientConfigResult.Program programInfo, State a)
+        public static bool UpdatePackage(Package package, GetClientConfigResult.Program programInfo, State ctx)
         {
             // Online, the update is tried up to 3 times; after three failures, or offline, the
             // result falls back to the local integrity check.
-            if (a.ActiveServerConfig.Online)
+            if (ctx.ActiveServerConfig.Online)
             {
                 for (int i = 0; i < 3; ++i)
                 {
@@ -437,18 +437,18 @@ namespace ZenvoNor.Behaviors
                         Error("Failed to load cached config and could not download config from server"),
                         MainTaskChanged("Configuration failure"),
                         new ActionNode<State>("Restart ConfigDownloadFailureSleepTimer",
-                            a => a.ConfigDownloadFailureSleepTimer.Restart()),
+                            ctx => ctx.ConfigDownloadFailureSleepTimer.Restart()),
                         new RetryDecorator<State>(SleepTimeAfterGetConfigFailureSeconds,
                             new Sequence<State>("Spinning on counter")
                             {
-                                new ActionNode<State>("Update frontend timer", a =>
+                                new ActionNode<State>("Update frontend timer", ctx =>
                                 {
                                     // Counts down from the moment the timer was restarted, clamped
                                     // at zero, so the frontend shows 8, 7, ... 0 across the eight
                                     // one-second retries; e.g. 3.4 s elapsed shows "5".
                                     double sleepTimeSeconds =
                                         SleepTimeAfterGetConfigFailureSeconds -
-                                        a.ConfigDownloadFailureSleepTimer.Elapsed.TotalSeconds;
+                                        ctx.ConfigDownloadFailureSleepTimer.Elapsed.TotalSeconds;
                                     sleepTimeSeconds = Math.Max(0, sleepTimeSeconds);
                                     FactoryBinder.Frontend.OnSubTaskChanged(
                                         "Retrying to reach ZenvoNor server in {0:0} seconds...",

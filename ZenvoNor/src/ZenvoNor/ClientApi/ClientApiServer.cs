@@ -240,8 +240,7 @@ namespace ZenvoNor.ClientApi
             lock (_serializeBuffer)
             {
                 _serializeBuffer.Clear();
-                var ser = Serializer.Instance;
-                ser.Serialize(_serializeBuffer, obj);
+                Serializer.Instance.Serialize(_serializeBuffer, obj);
                 var data = _serializeBuffer.GetData();
                 _channel.SendMessage(data.Array, data.Offset, data.Count);
             }
@@ -259,9 +258,7 @@ namespace ZenvoNor.ClientApi
                 {
                     // Deserializes from the whole underlying array of the receive buffer, not just
                     // the received length.
-                    var flatBuffer = new FlatBuffer(_receiveBuffer.GetUnderlyingArray());
-                    var msg = Serializer.Instance.Deserialize(flatBuffer);
-                    return msg;
+                    return Serializer.Instance.Deserialize(new FlatBuffer(_receiveBuffer.GetUnderlyingArray()));
                 }
                 catch (Exception e)
                 {

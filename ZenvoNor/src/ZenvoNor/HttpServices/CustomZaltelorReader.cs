@@ -36,27 +36,26 @@ namespace ZenvoNor.HttpServices
         /// </summary>
         private void LogMessageCallback(LogLevel level, string message)
         {
-            Utils.Logging.LogLevel l;
+            Utils.Logging.LogLevel loggerLevel;
             switch (level)
             {
                 case LogLevel.Debug:
-                    l = Utils.Logging.LogLevel.Debug;
+                    loggerLevel = Utils.Logging.LogLevel.Debug;
                     break;
                 case LogLevel.Information:
-                    l = Utils.Logging.LogLevel.Info;
+                    loggerLevel = Utils.Logging.LogLevel.Info;
                     break;
                 case LogLevel.Warning:
-                    l = Utils.Logging.LogLevel.Warning;
+                    loggerLevel = Utils.Logging.LogLevel.Warning;
                     break;
                 case LogLevel.Error:
-                    l = Utils.Logging.LogLevel.Error;
+                    loggerLevel = Utils.Logging.LogLevel.Error;
                     break;
                 default:
-                    l = Utils.Logging.LogLevel.Debug;
+                    loggerLevel = Utils.Logging.LogLevel.Debug;
                     break;
             }
-            string compound_message = "[ZalteLor][" + _name + "] " + message;
-            Logger.Log(l, compound_message);
+            Logger.Log(loggerLevel, "[ZalteLor][" + _name + "] " + message);
         }
     }
 }

@@ -84,8 +84,8 @@ namespace ZenvoNor.ProcessManagement
             {
                 // The matches are copied to an array first, because removing from the list while
                 // enumerating the query would throw.
-                var p2bs = _managedProcesses.Where(x => ids.Contains(x.BlsProgramId)).ToArray();                
-                foreach (var p in p2bs)
+                var processesToStop = _managedProcesses.Where(x => ids.Contains(x.BlsProgramId)).ToArray();                
+                foreach (var p in processesToStop)
                 {
                     // The entry is removed before it is stopped, so a failing stop still leaves it
                     // unmanaged; Dispose runs even when the stop threw.
@@ -103,11 +103,11 @@ namespace ZenvoNor.ProcessManagement
             {
                 // Only the first process with this id is stopped; duplicates, if any, stay
                 // managed.
-                var p2b = _managedProcesses.FirstOrDefault(x => x.BlsProgramId == id);
-                if (p2b == null) { return; }
-                _managedProcesses.Remove(p2b);
-                TryStopProcess(p2b, ProcessExitStatus.NormalExit, reason);
-                p2b.Dispose();                
+                var processToStop = _managedProcesses.FirstOrDefault(x => x.BlsProgramId == id);
+                if (processToStop == null) { return; }
+                _managedProcesses.Remove(processToStop);
+                TryStopProcess(processToStop, ProcessExitStatus.NormalExit, reason);
+                processToStop.Dispose();                
             }
 
 

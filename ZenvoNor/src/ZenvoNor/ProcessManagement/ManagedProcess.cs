@@ -147,8 +147,8 @@ namespace ZenvoNor.ProcessManagement
         private long _restartOnceFlag = 0;
 
         public bool IsUpdating => Interlocked.Read(ref _isUpdatingFlag) == 1;
-        private long _exitingNormally;
-        public ProcessExitStatus ExitStatus => (ProcessExitStatus)Interlocked.Read(ref _exitingNormally);
+        private long _exitStatus;
+        public ProcessExitStatus ExitStatus => (ProcessExitStatus)Interlocked.Read(ref _exitStatus);
         /// <summary>
         /// Reads and clears the restart request in one step, so only one caller ever sees true per
         /// raised flag.
@@ -334,7 +334,7 @@ namespace ZenvoNor.ProcessManagement
                     var currentDirectory = Path.GetFullPath(_process.WorkingDirectory);
                     // The program reads its channel port from this file in its working directory.
                     // Failure to write it is logged but does not stop the start.
-                    var portFile = Path.Combine(currentDirectory, ".zenvonor_port");
+                    var portFile = Path.Combine(currentDirectory, ApiClient.PortFilename);
 
                     try
                     {
@@ -349,11 +349,11 @@ namespace ZenvoNor.ProcessManagement
                     // Zero marks the exit as not yet known normal. A QuitMessage later sets
                     // NormalUpdate. Programs without a channel can never report, so their exit is
                     // taken as normal.
-                    _exitingNormally = 0;
+                    _exitStatus = (long)ProcessExitStatus.Failed;
                 }
                 else
                 {
-                    _exitingNormally = (long)ProcessExitStatus.NormalExit;
+                    _exitStatus = (long)ProcessExitStatus.NormalExit;
                 }
 
                 _process.Start();
@@ -453,7 +453,7 @@ namespace ZenvoNor.ProcessManagement
 
             if (msg is QuitMessage)
             {
-                Interlocked.Exchange(ref _exitingNormally, (long)ProcessExitStatus.NormalUpdate);
+                Interlocked.Exchange(ref _exitStatus, (long)ProcessExitStatus.NormalUpdate);
                 return;
             }
 
@@ -462,14 +462,12 @@ namespace ZenvoNor.ProcessManagement
 
         private void StatisticsMessageCallback(StatisticsMessage msg)
         {
-            var msgEntry = new CloudStatisticsMessage("LegacyStatistics", msg.Data, msg.TimeStamp, BlsProgramId);
-            Statistics.Instance.AddEntry(msgEntry);
+            Statistics.Instance.AddEntry(new CloudStatisticsMessage("LegacyStatistics", msg.Data, msg.TimeStamp, BlsProgramId));
         }
         
         private void NewStatisticsMessageCallback(NewStatisticsMessage msg)
         {
-            var msgEntry = new CloudStatisticsMessage(msg.Type, msg.Data, msg.TimeStamp, BlsProgramId);
-            Statistics.Instance.AddEntry(msgEntry);
+            Statistics.Instance.AddEntry(new CloudStatisticsMessage(msg.Type, msg.Data, msg.TimeStamp, BlsProgramId));
         }
 
         private void RebootMessageCallback(RebootMessage msg)
@@ -519,7 +517,7 @@ namespace ZenvoNor.ProcessManagement
             var programClientApiVersion = msg.Version;
             // A program reporting a version above 1 is stopped with autorestart turned off, so it
             // is not restarted against this client.
-            var clientVersion = 1L;
+            var clientVersion = ApiClient.ProtocolVersion;
             if (clientVersion < programClientApiVersion)
             {
                 Logger.Log(LogLevel.Error, "ZenvoNor Client API version mismatch detected! Program version is {0} but client version is {1}. Forcing manual client update...", programClientApiVersion, clientVersion);
@@ -624,8 +622,7 @@ namespace ZenvoNor.ProcessManagement
 
         private void GetProgramConfigurationCallback(GetProgramConfiguration msg)
         {
-            var result = new GetProgramConfigurationResult(BlsProgramId, Name, null);
-            ClientApi.Send(result);
+            ClientApi.Send(new GetProgramConfigurationResult(BlsProgramId, Name, null));
         }
 
         private void LogMessageCallback(LogMessage msg)
