@@ -20,13 +20,12 @@ namespace Lanvarix.WakeAndShutdown {
                 return defaultConfig;
             }
             try {
-                string str = File.ReadAllText(_configPath);
-                var c = JsonConvert.DeserializeObject<LocalClientConfig>(str);
-                if (c == null) {
-                    c = new LocalClientConfig();
-                    c.Save();
+                var config = JsonConvert.DeserializeObject<LocalClientConfig>(File.ReadAllText(_configPath));
+                if (config == null) {
+                    config = new LocalClientConfig();
+                    config.Save();
                 }
-                return c;
+                return config;
 
             } catch (Exception) {
                 LocalClientConfig defaultConfig = new LocalClientConfig();
@@ -36,8 +35,7 @@ namespace Lanvarix.WakeAndShutdown {
         }
 
         public void Save() {
-            string a = JsonConvert.SerializeObject(this);
-            File.WriteAllText(_configPath, a);
+            File.WriteAllText(_configPath, JsonConvert.SerializeObject(this));
         }
     }
 }

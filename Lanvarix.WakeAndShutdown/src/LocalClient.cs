@@ -67,7 +67,7 @@ namespace Lanvarix.WakeAndShutdown {
                     break;
                 } catch (Exception) {
                     connectCounter++;
-                    Thread.Sleep(1000);
+                    Thread.Sleep(_connectPeriodMs);
                 }
             }
         }

@@ -90,8 +90,8 @@ namespace Lanvarix.WakeAndShutdown {
                                 // clients register on their own tasks.
                                 bool added = false;
                                 lock (Devices) {
-                                    var par = Devices.Exists(d => d.Name == request.DeviceName);
-                                    if (!par) {
+                                    var alreadyRegistered = Devices.Exists(d => d.Name == request.DeviceName);
+                                    if (!alreadyRegistered) {
                                         var newDevice = NewDevice(request.DeviceName, request.Params[0]);
                                         this.Devices.Add(newDevice);
                                         this._config.AddDevice(newDevice);

@@ -26,13 +26,12 @@ namespace Lanvarix.WakeAndShutdown {
                 return defaultConfig;
             }
             try {
-                string str = File.ReadAllText(_configPath);
-                var c = JsonConvert.DeserializeObject<LocalServerConfig>(str);
-                if (c == null) {
-                    c = new LocalServerConfig();
-                    c.Save();
+                var config = JsonConvert.DeserializeObject<LocalServerConfig>(File.ReadAllText(_configPath));
+                if (config == null) {
+                    config = new LocalServerConfig();
+                    config.Save();
                 }
-                return c;
+                return config;
 
             } catch (Exception) {
                 LocalServerConfig defaultConfig = new LocalServerConfig();
@@ -42,8 +41,7 @@ namespace Lanvarix.WakeAndShutdown {
         }
 
         void Save() {
-            string a = JsonConvert.SerializeObject(this);
-            File.WriteAllText(_configPath, a);
+            File.WriteAllText(_configPath, JsonConvert.SerializeObject(this));
         }
 
         public void AddDevice(Device device) {
