@@ -796,7 +796,7 @@ namespace Module.Frontend.Launcher
                     // New panels take the scale, name visibility and advanced-info state in effect
                     // now. Existing panels only get UpdateProgramInfo.
                     programPanel.LayoutTransform = new ScaleTransform(_uiRenderFactor, _uiRenderFactor);
-                    programPanel.Margin = new Thickness(32 * _uiRenderFactor);
+                    programPanel.Margin = new Thickness(ProgramPanel.PanelMargin * _uiRenderFactor);
                     programPanel.ShowName = _skinConfig.ShowName;
                     // The lambda captures this panel instance, so each tile starts its own
                     // program.
@@ -1295,7 +1295,7 @@ namespace Module.Frontend.Launcher
             RequestDeviceGroupShutdown();
         }
 
-        public void Close()
+        public new void Close()
         {
             if (!Dispatcher.CheckAccess())
             {

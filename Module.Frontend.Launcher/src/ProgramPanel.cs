@@ -114,7 +114,7 @@ namespace Module.Frontend.Launcher
             _thumbnailPanel.Children.Add(_autorunPanel);
 
             // Autostart text
-            TextBlock _autostartText = new TextBlock()
+            TextBlock autostartText = new TextBlock()
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -123,7 +123,7 @@ namespace Module.Frontend.Launcher
                 Foreground = new SolidColorBrush(Colors.White),
                 Text = "Auto Start"
             };
-            _autorunPanel.Children.Add(_autostartText);
+            _autorunPanel.Children.Add(autostartText);
 
             // Downloading panel
             _downloadPanel = new Grid()

@@ -307,8 +307,8 @@ namespace Module.Frontend.Splashscreen {
             Rectangle documentRectangle = _webView.Document.Body.ScrollRectangle;
             Rectangle contentRectangle = _webView.Document.Body.OffsetRectangle;
 
-            int d = documentRectangle.Height - documentRectangle.Y - contentRectangle.Height;
-            if (d <= lineRectangle.Height + 25) {
+            int distanceFromBottom = documentRectangle.Height - documentRectangle.Y - contentRectangle.Height;
+            if (distanceFromBottom <= lineRectangle.Height + 25) {
                 _currentLine.ScrollIntoView(false);
             }
             // Cleared so a stray Append outside BeforeTextAppend/ScrollContent fails instead of
@@ -451,15 +451,13 @@ namespace Module.Frontend.Splashscreen {
                     catColor = Color.FromArgb(96, 96, 96);
                     break;
             }
-            string s = logLevel.ToString();
-            Append(true, CategoryColumnWidthPx, true, catColor, s);
+            Append(true, CategoryColumnWidthPx, true, catColor, logLevel.ToString());
             return catColor;
         }
 
         private Color AppendCategory(CloudEventType type) {
             Color catColor = Color.LawnGreen;
-            string s = type.ToString();
-            Append(true, CategoryColumnWidthPx, true, catColor, s);
+            Append(true, CategoryColumnWidthPx, true, catColor, type.ToString());
             return catColor;
         }
 
