@@ -157,7 +157,7 @@ namespace ZenvoNor
                 {
                     ProgramId = m.ProgramId,
                     // Both enums list Error, Warning, Info and Debug in the same order.
-                    Level = (LogMessageRequest.Message.LevelEnum)(int)m.LogLevel,
+                    Level = (LogMessageRequest.Message.LevelEnum)m.LogLevel,
                     Content = m.Content,
                     SecondsSinceEmission = (int)(now - m.EmissionDatetime).TotalSeconds,
                     EmissionDatetime = UnitsFormatter.FormatDateTime(m.EmissionDatetime)
@@ -192,7 +192,7 @@ namespace ZenvoNor
                         HardwareId = ZenvoNorClient.HardwareId,
                         ProgramId = cloudEvent.ProgramId,
                         // CloudEventType and TypeEnum list the same five meanings in the same order.
-                        Type = (BeginEventRequest.TypeEnum)(int)cloudEvent.Type,
+                        Type = (BeginEventRequest.TypeEnum)cloudEvent.Type,
                         SecondsSinceStart = (int)(DateTime.Now - cloudEvent.BeginDatetime).TotalSeconds,
                         DebugInfo = cloudEvent.DebugInfo
                     });
